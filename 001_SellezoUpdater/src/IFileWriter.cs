@@ -1,0 +1,5 @@
+namespace Sellezo.Updater;
+
+public interface IFileWriter {
+    void AppendLine(string path, string text);
+}

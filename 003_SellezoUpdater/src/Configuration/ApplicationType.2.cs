@@ -1,0 +1,10 @@
+namespace Sellezo.Updater.Configuration;
+
+public enum ApplicationType
+{
+	NetFramework,
+	NetFx,
+	NetCore,
+	Net6,
+	Net
+}

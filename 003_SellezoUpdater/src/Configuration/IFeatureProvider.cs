@@ -1,0 +1,6 @@
+namespace Sellezo.Updater.Configuration;
+
+public interface IFeatureProvider
+{
+	bool GetFeature(string featureName);
+}

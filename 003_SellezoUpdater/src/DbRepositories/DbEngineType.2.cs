@@ -1,0 +1,9 @@
+namespace Sellezo.Updater.DbRepositories;
+
+public enum DbEngineType
+{
+	MsSql,
+	AzureSql,
+	Oracle,
+	PostgreSql
+}

@@ -1,0 +1,7 @@
+namespace Sellezo.Updater.Hosting;
+
+public enum HostingType
+{
+	IIS,
+	Kestrel
+}

@@ -1,0 +1,8 @@
+namespace Sellezo.Updater.Hosting;
+
+public interface IHosting
+{
+	void Start();
+
+	void Stop();
+}

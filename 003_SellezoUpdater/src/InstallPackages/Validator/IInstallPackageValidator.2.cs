@@ -1,0 +1,6 @@
+namespace Sellezo.Updater.InstallPackages.Validator;
+
+public interface IInstallPackageValidator
+{
+	bool Execute(IInstallPackage installPackage);
+}

@@ -37,7 +37,7 @@ public sealed class NoOpLogger : IUpdaterLogger
 	{
 	}
 
-	public void RenderSystemInfo(IEnumerable<(string Key, string Value)> rows)
+	public void RenderSystemInfo(IEnumerable<(string Label, string Value)> rows)
 	{
 	}
 

@@ -1,0 +1,7 @@
+using Sellezo.Updater.Common;
+
+namespace Sellezo.Updater;
+
+public interface IUpdaterCore : IUpdateOrchestrator, IDisposable
+{
+}

@@ -83,16 +83,15 @@ public static class Program
     /// </summary>
     private static void RunInCliMode(string[] args)
     {
-        UpdaterConfig.SetConsoleParser();
-        ExecuteCommand(args);
+        ExecuteCommand(UpdaterConfig.SetConsoleParser(), args);
     }
 
     /// <summary>
     /// Execute main logic.
     /// </summary>
-    private static void ExecuteCommand(string[] commandArgs)
+    private static void ExecuteCommand(Parser parser, string[] commandArgs)
     {
-        var result = Parser.Default.ParseArguments(commandArgs, CommandExecutor.CommandOption);
+        var result = parser.ParseArguments(commandArgs, CommandExecutor.CommandOption);
 
         switch (result)
         {
@@ -100,6 +99,12 @@ public static class Program
                 CommandExecutor.ExecuteCommandWithOption(parsed.Value);
                 break;
             case NotParsed<object> notParsed:
+                // The help is printed without the parser's heading and copyright; a version
+                // request keeps its heading, which is the version line.
+                var help = HelpText.AutoBuild(notParsed);
+                help.Copyright = string.Empty;
+                if (!notParsed.Errors.IsVersion()) help.Heading = string.Empty;
+                Console.WriteLine(help);
                 // For example, "--help" alone yields only HelpRequestedError and keeps exit code
                 // 0, while an unknown verb sets it to 1.
                 if (notParsed.Errors.Any(error => !InfoRequestErrors.Contains(error.Tag)))

@@ -19,7 +19,6 @@ namespace Sellezo.Updater
 	using DbRepositories;
 	using Exceptions;
 	using Hosting;
-	using Redis;
 	using SiteEnvironment;
 	using WorkspaceConsole;
 

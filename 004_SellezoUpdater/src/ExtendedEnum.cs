@@ -34,7 +34,7 @@ namespace Sellezo.Updater {
 		/// </summary>
 		/// <remarks>Returns default value if input value could not be parsed to enum type.</remarks>
 		/// <returns>Returns enum type from string value.</returns>
-		public static TEnum TryGetValue<TEnum>(string value, TEnum defaultValue) where TEnum : struct {
+		public static TEnum TryGetValue<TEnum>(this string value, TEnum defaultValue) where TEnum : struct {
 			// Same parsing as GetValue, but any failure yields defaultValue instead of an
 			// exception.
 			return !Enum.TryParse(value, true, out TEnum result) ? defaultValue : result;

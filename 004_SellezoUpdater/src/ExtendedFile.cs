@@ -58,7 +58,7 @@ namespace Sellezo.Updater {
 			RecursiveDeleteInternal(directories, mask, ignoreError);
 		}
 
-		public static void EnsureDirectoryExists(string path) {
+		public static void EnsureDirectoryExists(this string path) {
 			if (Directory.Exists(path))
 				return;
 

@@ -96,6 +96,8 @@ public class RedisProcessClient : IRedisClient
 		return match.Groups["version"].Value;
 	}
 
+	public void Dispose() { }
+
 	/// <summary>
 	/// Ping redis server. If command fails, returns empty string.
 	/// </summary>
@@ -118,12 +120,13 @@ public class RedisProcessClient : IRedisClient
 		//“Warning: Using a password with '-a' or '-u' option on the command line
 		//interface may not be safe.”
 		//https://unix.stackexchange.com/a/595265
-		string connectionArguments = $"-h {QuoteArgument(_siteInfo.RedisServer)} -p {QuoteArgument($"{_siteInfo.RedisPort}")} -n {QuoteArgument(_siteInfo.RedisDB)}";
+		RedisConnectionSettings redis = _siteInfo.RedisConnection;
+		string connectionArguments = $"-h {QuoteArgument(redis.Host)} -p {QuoteArgument(redis.Port)} -n {QuoteArgument(redis.Database)}";
 		// The password flag is added only when a password is set, so a server without a password
 		// gets no -a argument.
-		if (!string.IsNullOrEmpty(_siteInfo.RedisPassword))
+		if (!string.IsNullOrEmpty(redis.Password))
 		{
-			connectionArguments += " --no-auth-warning -a " + QuoteArgument(_siteInfo.RedisPassword);
+			connectionArguments += " --no-auth-warning -a " + QuoteArgument(redis.Password);
 		}
 
 		return connectionArguments;

@@ -19,7 +19,6 @@ string certPath = cfg["cert"] ?? Path.Combine(Path.GetTempPath(), "artifacthub.p
 string[] authPrefixes = (cfg["auth"] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 string expected = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes($"{cfg["user"]}:{cfg["password"]}"));
 
-X509Certificate2 cert;
 if (!File.Exists(certPath))
 {
 	using RSA key = RSA.Create(2048);
@@ -33,7 +32,7 @@ if (!File.Exists(certPath))
 	File.WriteAllText(certPath, made.ExportCertificatePem());
 	File.WriteAllText(certPath + ".key", key.ExportPkcs8PrivateKeyPem());
 }
-cert = certPath.EndsWith(".pfx", StringComparison.OrdinalIgnoreCase)
+X509Certificate2 cert = certPath.EndsWith(".pfx", StringComparison.OrdinalIgnoreCase)
 	? X509CertificateLoader.LoadPkcs12FromFile(certPath, cfg["certPassword"])
 	: X509Certificate2.CreateFromPemFile(certPath, File.Exists(certPath + ".key") ? certPath + ".key" : null);
 

@@ -8,7 +8,7 @@ namespace Sellezo.Updater.Command;
 
 public abstract class CommandOptions
 {
-    [Option('s', "-s", Required = false, HelpText = "Run command in silent mode")]
+    [Option('s', Required = false, HelpText = "Run command in silent mode")]
     public bool SilentMode { get; init; }
 }
 

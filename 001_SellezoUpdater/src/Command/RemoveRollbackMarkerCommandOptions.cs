@@ -9,7 +9,7 @@ using static System.Console;
 
 namespace Sellezo.Updater.Command;
 
-[Verb("--remove-rollback-marker", Aliases = ["rm-marker"], HelpText = "Remove rollback flag from site")]
+[Verb("--remove-rollback-marker", aliases: ["rm-marker"], HelpText = "Remove rollback flag from site")]
 public class RemoveRollbackMarkerCommandOptions : CommandOptions;
 
 public class RemoveRollbackMarkerCommand : ICommand<RemoveRollbackMarkerCommandOptions>

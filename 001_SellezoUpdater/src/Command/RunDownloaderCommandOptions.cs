@@ -9,7 +9,7 @@ using static System.Console;
 
 namespace Sellezo.Updater.Command;
 
-[Verb("--download", Aliases = ["run-download", "download"], HelpText = "Run downloader")]
+[Verb("--download", aliases: ["run-download", "download"], HelpText = "Run downloader")]
 public class RunDownloaderCommandOptions : CommandOptions;
 
 public class RunDownloaderCommand : ICommand<RunDownloaderCommandOptions>

@@ -8,7 +8,7 @@ using static System.Console;
 
 namespace Sellezo.Updater.Command;
 
-[Verb("--update", Aliases = ["run-update", "update"], HelpText = "Run update process")]
+[Verb("--update", aliases: ["run-update", "update"], HelpText = "Run update process")]
 public class RunUpdateCommandOptions : CommandOptions;
 
 public class RunUpdateCommand : ICommand<RunUpdateCommandOptions>

@@ -9,7 +9,7 @@ using static System.Console;
 
 namespace Sellezo.Updater.Command;
 
-[Verb("--show-config", Aliases = ["show-config"], HelpText = "Show the resolved configuration of the site")]
+[Verb("--show-config", aliases: ["show-config"], HelpText = "Show the resolved configuration of the site")]
 public class ShowConfigCommandOptions : CommandOptions;
 
 public class ShowConfigCommand : ICommand<ShowConfigCommandOptions>

@@ -9,7 +9,7 @@ using static System.Console;
 
 namespace Sellezo.Updater.Command;
 
-[Verb("--changelog", Aliases = ["run-changelog", "changelog"], HelpText = "View changelog")]
+[Verb("--changelog", aliases: ["run-changelog", "changelog"], HelpText = "View changelog")]
 public class ViewChangelogCommandOptions : CommandOptions;
 
 public class ViewChangelogCommand : ICommand<ViewChangelogCommandOptions>

@@ -46,7 +46,7 @@ public sealed class ExtendedConsoleLogger : IUpdaterLogger
         ExtendedConsole.WriteFile(text, filePath);
     }
 
-    public void RenderSystemInfo(IEnumerable<(string Key, string Value)> rows)
+    public void RenderSystemInfo(IEnumerable<(string Label, string Value)> rows)
     {
         SystemInfoTable.Render(rows);
     }

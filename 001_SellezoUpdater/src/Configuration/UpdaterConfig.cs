@@ -96,11 +96,7 @@ public static class UpdaterConfig
     public static void SetArgs(string[] args) => Configuration.AddCommandLine(args);
 
     /// <summary>
-    /// Changes the shared Parser.Default settings, which affects every later parse through it.
+    /// Builds the verb parser; it writes no help itself, so the caller prints it without a header.
     /// </summary>
-    public static void SetConsoleParser()
-    {
-        Parser.Default.Settings.HelpDirectory = ConsoleHelpDirectory;
-        Parser.Default.Settings.ShowHeader = false;
-    }
+    public static Parser SetConsoleParser() => new(settings => settings.HelpWriter = null);
 }

@@ -53,7 +53,7 @@ public sealed class ArtifactUrlBuilder
     {
         // An unrecognized or empty type name yields false, so such applications get no suffix.
         return EnumNames.TryParse<ApplicationType>(applicationType, out ApplicationType type)
-            && type is ApplicationType.NETCore or ApplicationType.NET or ApplicationType.NETStress;
+            && type is ApplicationType.NetCore or ApplicationType.Net6 or ApplicationType.Net;
     }
 
     /// <summary>

@@ -24,9 +24,9 @@ public static class DbEngineTokens
         token = EnumNames.TryParse<DbEngineType>(dbEngineType, out DbEngineType engine)
             ? engine switch
             {
-                DbEngineType.MSSQL or DbEngineType.AzureSQL => "MSSQL",
+                DbEngineType.MsSql or DbEngineType.AzureSql => "MSSQL",
                 DbEngineType.Oracle => "Oracle",
-                DbEngineType.PostgreSQL => "PostgreSQL",
+                DbEngineType.PostgreSql => "PostgreSQL",
                 _ => null,
             }
             : null;
@@ -41,5 +41,5 @@ public static class DbEngineTokens
     /// the MSSQL package while still being a distinct recognized type.
     /// </summary>
     public static IReadOnlyList<string> SupportedTypes { get; } =
-        [nameof(DbEngineType.MSSQL), nameof(DbEngineType.AzureSQL), nameof(DbEngineType.Oracle), nameof(DbEngineType.PostgreSQL)];
+        [nameof(DbEngineType.MsSql), nameof(DbEngineType.AzureSql), nameof(DbEngineType.Oracle), nameof(DbEngineType.PostgreSql)];
 }

@@ -7,6 +7,7 @@
 namespace Sellezo.Updater.Common;
 
 using System;
+using Sellezo.Updater.Configuration;
 using Sellezo.Updater.Downloader;
 using Sellezo.Updater.SiteEnvironment;
 

@@ -8,7 +8,6 @@
  */
 namespace Sellezo.Updater.InstallPackages;
 
-using Extensions;
 using Configuration;
 
 using System;

@@ -22,10 +22,10 @@ namespace Sellezo.Updater.Prerequisites
 
 		public static string GetConnectionString(ISiteInfo siteInfo)
 		{
-			var result = $"host={siteInfo.RedisServer}; db={siteInfo.RedisDB}; port={siteInfo.RedisPort}; timeout=20; maxReadPoolSize=250; maxWritePoolSize=250; ";
-			if (!string.IsNullOrEmpty(siteInfo.RedisPassword))
+			var result = $"host={siteInfo.RedisConnection.Host}; db={siteInfo.RedisConnection.Database}; port={siteInfo.RedisConnection.Port}; timeout=20; maxReadPoolSize=250; maxWritePoolSize=250; ";
+			if (!string.IsNullOrEmpty(siteInfo.RedisConnection.Password))
 			{
-				result += $"password={siteInfo.RedisPassword}; ";
+				result += $"password={siteInfo.RedisConnection.Password}; ";
 			}
 
 			return result;
@@ -34,7 +34,7 @@ namespace Sellezo.Updater.Prerequisites
 		public static string GetConnectionStringTemplate(ISiteInfo siteInfo)
 		{
 			var result = $"host=#RedisServer#; db=#RedisDB#; port=#RedisPort#; timeout=20; maxReadPoolSize=250; maxWritePoolSize=250; ";
-			if (!string.IsNullOrEmpty(siteInfo.RedisPassword))
+			if (!string.IsNullOrEmpty(siteInfo.RedisConnection.Password))
 			{
 				result += $"password=#RedisPassword#; ";
 			}

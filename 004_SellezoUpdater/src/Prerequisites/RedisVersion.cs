@@ -15,6 +15,8 @@ namespace Sellezo.Updater.Prerequisites
             Version = version;
         }
 
+        public RedisVersion(string version) : this(Version.TryParse(version, out Version parsed) ? parsed : null) { }
+
         public override string ToString() => _versionString;
 
         /// <summary>

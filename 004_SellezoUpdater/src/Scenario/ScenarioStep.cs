@@ -39,7 +39,7 @@ public abstract class ScenarioStep
 	/// An absent Environment or Condition means the step runs.
 	/// </summary>
 	private const bool ConditionDefaultValue = true;
-	private const ErrorAction DefaultErrorAction = ErrorAction.StopScenario;
+	private const ErrorAction DefaultErrorAction = ErrorAction.Stop;
 	protected BaseSiteInfo SiteInfo;
 	protected BasePkgInfo PkgInfo;
 	/// <summary>
@@ -122,7 +122,7 @@ public abstract class ScenarioStep
 	{
 		SiteInfo = siteInfo;
 		PkgInfo = pkgInfo;
-		JsonElement paramsObject = GetJsonPropertyIgnoreCase(step, "Params").Value;
+		JsonElement paramsObject = step.GetJsonPropertyIgnoreCase("Params").Value;
 		Parameters = ParseParameters(paramsObject);
 		LoadEnvironment(step);
 		LoadCondition(step);
@@ -133,7 +133,7 @@ public abstract class ScenarioStep
 
 	private void LoadEnvironment(JsonElement step)
 	{
-		Environment = GetJsonPropertyIgnoreCase(step, nameof(Environment)).Value;
+		Environment = step.GetJsonPropertyIgnoreCase(nameof(Environment)).Value;
 	}
 
 	private bool GetEnvironmentCondition()
@@ -148,7 +148,7 @@ public abstract class ScenarioStep
 
 	private void LoadCondition(JsonElement step)
 	{
-		Condition = GetJsonPropertyIgnoreCase(step, nameof(Condition)).Value;
+		Condition = step.GetJsonPropertyIgnoreCase(nameof(Condition)).Value;
 	}
 
 	private bool GetCondition()
@@ -176,14 +176,14 @@ public abstract class ScenarioStep
 
 	private void LoadErrorAction(JsonElement step)
 	{
-		string? errorAction = GetStringIgnoreCaseOrNull(step, nameof(ErrorAction));
-		// StopScenario is the fallback handed to the extension when the step sets no ErrorAction.
+		string? errorAction = step.GetStringIgnoreCaseOrNull(nameof(ErrorAction));
+		// Stop is the fallback handed to the extension when the step sets no ErrorAction.
 		ErrorAction = errorAction.TryGetValue(DefaultErrorAction);
 	}
 
 	private static Type GetStepType(JsonElement step)
 	{
-		string stepTypeNameShort = GetStringIgnoreCase(step, nameof(Type));
+		string stepTypeNameShort = step.GetStringIgnoreCase(nameof(Type));
 		string stepTypeName = ScenarioStepPrefix + stepTypeNameShort;
 
 		// This assembly is searched first, then the extra assemblies in list order, and Distinct

@@ -9,7 +9,7 @@ public class ScenarioStepCopyFile : ScenarioStepFileSystem
     private readonly string sourcePath;
     protected virtual string DestinationPath => SiteInfo.WebRootDirectory;
     public override string OperationName => "CopyFile";
-    public override ErrorAction ErrorAction => ErrorAction.StopAll;
+    public override ErrorAction ErrorAction => ErrorAction.Stop;
 
     public ScenarioStepCopyFile(
         JsonElement step,

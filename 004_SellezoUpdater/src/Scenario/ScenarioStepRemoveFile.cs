@@ -8,7 +8,7 @@ public class ScenarioStepRemoveFile : ScenarioStepFileSystem
     private readonly string _mask;
 
     public override string OperationName => "RemoveFile";
-    public override ErrorAction ErrorAction => ErrorAction.StopAll;
+    public override ErrorAction ErrorAction => ErrorAction.Stop;
 
     public ScenarioStepRemoveFile(
         JsonElement step,

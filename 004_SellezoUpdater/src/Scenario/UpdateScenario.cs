@@ -75,10 +75,10 @@ public class UpdateScenario
 			["${PostgreSQLDatabase}"] = _siteInfo.Database,
 			["${PostgreSQLUser}"] = _siteInfo.UserName,
 			["${PostgreSQLPassword}"] = _siteInfo.Password,
-			["${RedisServer}"] = _siteInfo.RedisServer,
-			["${RedisPort}"] = _siteInfo.RedisPort,
-			["${RedisDB}"] = _siteInfo.RedisDB,
-			["${RedisPassword}"] = _siteInfo.RedisPassword,
+			["${RedisServer}"] = _siteInfo.RedisConnection.Host,
+			["${RedisPort}"] = _siteInfo.RedisConnection.Port,
+			["${RedisDB}"] = _siteInfo.RedisConnection.Database,
+			["${RedisPassword}"] = _siteInfo.RedisConnection.Password,
 			["${WCConnectionTimeout}"] = _siteInfo.WCConnectionTimeout,
 			["${ExtendProduct}"] = extendProduct.ToString(),
 			["${NotExtendProduct}"] = (!extendProduct).ToString(),
@@ -160,7 +160,7 @@ public class UpdateScenario
 			var isExecuteSuccess = step.Execute();
 			if (!isExecuteSuccess)
 			{
-				if (step.ErrorAction == ErrorAction.Skip)
+				if (step.ErrorAction == ErrorAction.Ignore)
 				{
 					continue;
 				}

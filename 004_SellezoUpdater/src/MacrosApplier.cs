@@ -7,12 +7,18 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 
 namespace Sellezo.Updater
 {
 	public static class MacrosApplier
 	{
+		/// <summary>
+		/// Macros every scenario gets, such as ${WebRootDirectory}; UpdateScenario sets them when it loads a scenario.
+		/// </summary>
+		public static IDictionary<string, string> CommonMacros { get; set; } = new Dictionary<string, string>();
+
 		/// <summary>
 		/// Escapes a string so that it can be inserted between the quotes of a JSON string literal. Only the RFC 8259
 		/// escapes are produced: the quote, the backslash and the ASCII control characters. The result contains no
@@ -48,11 +54,13 @@ namespace Sellezo.Updater
 		/// <summary>
 		/// Applies macros to a text.
 		/// </summary>
-		public static string Apply(string text, IDictionary<string, string> macros, bool escapeBackslash = false) {
+		public static string Apply(string text, IDictionary<string, string> macros, bool escapeBackslash = false,
+			bool ignoreCase = false) {
 			// Keys are replaced in dictionary order, so a value that contains a later key is
 			// expanded as well.
 			foreach (var macrosKey in macros) {
-				text = text?.Replace(macrosKey.Key, macrosKey.Value);
+				text = text?.Replace(macrosKey.Key, macrosKey.Value,
+					ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
 			}
 
 			// Doubling runs after substitution, so it covers both the inserted values and the
@@ -85,15 +93,20 @@ namespace Sellezo.Updater
 		}
 
 		/// <summary>
-		/// Applies macros to a file content.
+		/// Applies macros to a file content. With <paramref name="replaceCommonMacros"/> the
+		/// <see cref="CommonMacros"/> not given in <paramref name="macros"/> are applied too; without
+		/// <paramref name="strictMatch"/> keys match regardless of case.
 		/// </summary>
 		public static void ApplyToDirectory(string directory, string mask, IDictionary<string, string> macros,
-			bool escapeBackslash = false, bool saveBackup = false) {
+			bool escapeBackslash = false, bool saveBackup = false, bool replaceCommonMacros = false, bool strictMatch = true) {
+			if (replaceCommonMacros) {
+				macros = macros.Concat(CommonMacros.Where(m => !macros.ContainsKey(m.Key))).ToDictionary(m => m.Key, m => m.Value);
+			}
 			// Only the top folder is searched, because GetFiles without a SearchOption does not
 			// recurse.
 			var fileNames = Directory.GetFiles(directory, mask);
 			foreach (string fileName in fileNames) {
-				ApplyToFile(fileName, macros, escapeBackslash, saveBackup);
+				ApplyToFile(fileName, macros, escapeBackslash, saveBackup, !strictMatch);
 			}
 		}
 
@@ -101,7 +114,7 @@ namespace Sellezo.Updater
 		/// Applies macros to a file content.
 		/// </summary>
 		public static void ApplyToFile(string filePath, IDictionary<string, string> macros, bool escapeBackslash = false,
-			bool saveBackup = false) {
+			bool saveBackup = false, bool ignoreCase = false) {
 
 			if (saveBackup) {
 				// Any previous .bak is overwritten, and the copy is made before the file is
@@ -110,7 +123,7 @@ namespace Sellezo.Updater
 				File.Copy(filePath, backupPath, true);
 			}
 
-			string newContent = ApplyFromFile(filePath, macros, escapeBackslash);
+			string newContent = ApplyFromFile(filePath, macros, escapeBackslash, ignoreCase);
 			// The file is rewritten in full with the substituted text.
 			File.WriteAllText(filePath, newContent);
 		}
@@ -118,9 +131,10 @@ namespace Sellezo.Updater
 		/// <summary>
 		/// Gets file content with applied macros.
 		/// </summary>
-		public static string ApplyFromFile(string filePath, IDictionary<string, string> macros, bool escapeBackslash = false) {
+		public static string ApplyFromFile(string filePath, IDictionary<string, string> macros, bool escapeBackslash = false,
+			bool ignoreCase = false) {
 			string oldContent = File.ReadAllText(filePath);
-			return Apply(oldContent, macros, escapeBackslash);
+			return Apply(oldContent, macros, escapeBackslash, ignoreCase);
 		}
 	}
 }

@@ -9,6 +9,8 @@ using System;
 using System.Collections.Generic;
 using Sellezo.Updater.Common;
 using Sellezo.Updater.DbRepositories;
+using Sellezo.Updater.Downloader;
+using Sellezo.Updater.Downloader.Naming;
 using Sellezo.Updater.Configuration;
 using Sellezo.Updater.Hosting;
 using Sellezo.Updater.InstallPackages;
@@ -17,6 +19,7 @@ using Sellezo.Updater.Microservices;
 using Sellezo.Updater.Prerequisites;
 using Sellezo.Updater.PowerShell;
 using Sellezo.Updater.Scenario;
+using Sellezo.Updater.SiteEnvironment;
 using Sellezo.Updater.WorkspaceConsole;
 
 namespace Sellezo.Updater;
@@ -51,6 +54,9 @@ public sealed class UpdaterCore : IUpdaterCore, IDisposable
 	public int RunDownloader() => _orchestrator.RunDownloader();
 
 	/// <inheritdoc />
+	public int ShowConfig() => _orchestrator.ShowConfig();
+
+	/// <inheritdoc />
 	public int ViewChangelog() => _orchestrator.ViewChangelog();
 
 	/// <inheritdoc />
@@ -71,9 +77,7 @@ public sealed class UpdaterCore : IUpdaterCore, IDisposable
 		var logger = o.Logger;
 		var feature = o.FeatureProvider;
 
-		// RedisClient reads this provider only in its constructor, so clients created earlier keep
-		// their TLS setting.
-		RedisClient.FeatureProvider = feature;
+		RedisClient.Logger = logger;
 		RedisProcessClient.Logger = logger;
 		RedisExecutor.Logger = logger;
 		RedisExecutor.GetFeature = feature.GetFeature;
@@ -99,15 +103,14 @@ public sealed class UpdaterCore : IUpdaterCore, IDisposable
 		CustomConfigValues.ConfigurationDirectory = o.Paths.ConfigurationDirectory;
 		BackupManager.Logger = logger;
 		BackupManager.GetFeature = feature.GetFeature;
-		BaseInstallConfig.FeatureProvider = feature;
-		// Any HostingType other than Iis or Kestrel makes the factory below throw
+		// Any HostingType other than IIS or Kestrel makes the factory below throw
 		// PlatformNotSupportedException when a hosting object is requested.
 		BaseHosting.Logger = logger;
 		// BaseHosting.Factory dispatches by ISiteInfo.HostingType (IisHosting for
 		// IIS, KestrelHosting for Kestrel).
 		BaseHosting.Factory = static siteInfo => siteInfo.HostingType switch
 		{
-			HostingType.Iis => new IisHosting(siteInfo),
+			HostingType.IIS => new IisHosting(siteInfo),
 			HostingType.Kestrel => new KestrelHosting(siteInfo),
 			_ => throw new PlatformNotSupportedException($"Not supported hostingType: '{siteInfo.HostingType}'")
 		};
@@ -125,7 +128,6 @@ public sealed class UpdaterCore : IUpdaterCore, IDisposable
 		ProductValidator.FeatureProvider = feature;
 		ProductValidator.ConfigurationDirectory = o.Paths.ConfigurationDirectory;
 		ProductValidator.GetProductCheckFileName = o.GetProductCheckFileName;
-		ProductValidator.GetUpdaterDirectory = () => o.Paths.UpdaterDirectory;
 		InstallPackage.Logger = logger;
 		InstallPackage.FeatureProvider = feature;
 		// Each call builds a new list in a fixed order and appends IisValidator last, only for IIS
@@ -141,7 +143,7 @@ public sealed class UpdaterCore : IUpdaterCore, IDisposable
 				new TemplateValidator(),
 			};
 
-			if (siteInfo.HostingType == HostingType.Iis)
+			if (siteInfo.HostingType == HostingType.IIS)
 			{
 				validators.Add(new IisValidator());
 			}
@@ -178,10 +180,12 @@ public sealed class UpdaterCore : IUpdaterCore, IDisposable
 		UpdateOrchestrator.FeatureProvider = feature;
 		UpdateOrchestrator.GetUpdaterVersion = () => o.CurrentUpdaterVersion;
 		UpdateOrchestrator.GetArtifactsDirectory = () => o.Paths.ArtifactsDirectory;
-		UpdateOrchestrator.GetDownloaderDirectory = () => o.Paths.DownloaderDirectory;
 		UpdateOrchestrator.GetConsoleHelpDirectory = () => o.Paths.ConsoleHelpDirectory;
-		UpdateOrchestrator.GetDownloaderScriptName = o.GetDownloaderScriptName;
 		UpdateOrchestrator.ShowFeatures = o.ShowFeatures;
 		UpdateOrchestrator.BuildHostLogCollector = o.BuildHostLogCollector;
+		UpdatePackageDownloader.Logger = logger;
+		UpdatePackageDownloader.GetSettings = o.GetDownloaderSettings;
+		KnownProducts.ConfigurationDirectory = o.Paths.ConfigurationDirectory;
+		SiteEnvironmentResolver.GetManageHosting = o.GetManageHosting;
 	}
 }

@@ -400,8 +400,8 @@ namespace Sellezo.Updater.Common
 				return Environment.ExitCode;
 			}
 
-			// The Diagnostics usage decides which unresolved settings make this command fail.
-			IReadOnlyList<EnvironmentValue> problems = environment.GetProblems(EnvironmentUsage.Diagnostics);
+			// Any unresolved setting that some command needs makes this command fail.
+			IReadOnlyList<EnvironmentValue> problems = environment.GetProblems(EnvironmentUsage.Update | EnvironmentUsage.Download | EnvironmentUsage.Database);
 			if (!ReportEnvironment(installConfig, environment, problems))
 			{
 				return Environment.ExitCode;
@@ -446,13 +446,13 @@ namespace Sellezo.Updater.Common
 			IInstallConfig installConfig = loadedEnvironment.Item1;
 			ResolvedEnvironment environment = loadedEnvironment.Item2;
 
-			IReadOnlyList<EnvironmentValue> problems = environment.GetProblems(EnvironmentUsage.RollbackMarker);
+			IReadOnlyList<EnvironmentValue> problems = environment.GetProblems(EnvironmentUsage.Database);
 			if (!ReportEnvironment(installConfig, environment, problems))
 			{
 				return Environment.ExitCode;
 			}
 
-			// Site information is built only after the RollbackMarker settings check has passed.
+			// Site information is built only after the Database settings check has passed.
 			ISiteInfo siteInfo = SiteInfoFactory(environment);
 			// The forced removal is used here, while a normal update calls RemoveRollbackMarker in
 			// AfterUpdate.

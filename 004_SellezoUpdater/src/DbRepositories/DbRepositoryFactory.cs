@@ -1,5 +1,5 @@
 /*
- * Maps an engine name to a repository with no command timeout; an Unknown engine gets the SQL
+ * Maps an engine name to a repository with no command timeout; an AzureSql engine gets the SQL
  * Server repository, and any value outside the listed cases throws EnumException.
  */
 using Sellezo.Updater.Exceptions;
@@ -14,9 +14,9 @@ public static class DbRepositoryFactory
 
 		return engineType switch
 		{
-			DbEngineType.Unknown or DbEngineType.MsSQL => new MsSqlDbRepository(ConnectionString, null),
+			DbEngineType.MsSql or DbEngineType.AzureSql => new MsSqlDbRepository(ConnectionString, null),
 			DbEngineType.Oracle => new OracleSqlDbRepository(ConnectionString, null),
-			DbEngineType.PostgreSQL => new PostgreSqlDbRepository(ConnectionString, null),
+			DbEngineType.PostgreSql => new PostgreSqlDbRepository(ConnectionString, null),
 			_ => throw new EnumException<DbEngineType>(dbEngine)
 		};
 	}

@@ -312,7 +312,7 @@ namespace Sellezo.Updater.Hosting
                 // recursive delete.
                 if (Directory.Exists(directory))
                 {
-                    ExtendedFile.RecursiveDelete(directory, ignoreErrors: ignoreErrors);
+                    ExtendedFile.RecursiveDelete(directory, ignoreError: ignoreErrors);
                 }
             }
         }

@@ -99,7 +99,8 @@ public abstract class BasePkgInfo : IPkgInfo
 	{
 		switch (applicationType)
 		{
-			case ApplicationType.Classic:
+			case ApplicationType.NetFramework:
+			case ApplicationType.NetFx:
 				return new NetFxPkgInfo(path);
 			case ApplicationType.NetCore:
 				return new NetCorePkgInfo(path);

@@ -14,6 +14,6 @@ public class NetFxPkgInfo : BasePkgInfo
 
 	public NetFxPkgInfo(string directory) : base(directory)
 	{
-		ApplicationType = Configuration.ApplicationType.Fx;
+		ApplicationType = Configuration.ApplicationType.NetFramework;
 	}
 }

@@ -29,6 +29,12 @@ namespace Sellezo.Updater.Prerequisites
 			throw new NotImplementedException();
 		}
 
+		protected string ReadVersion(string sql)
+		{
+			var result = DbRepository.ExecuteScalarSql(sql).ToString();
+			return string.IsNullOrWhiteSpace(result) ? notAvailableVersion : result;
+		}
+
 		public void CheckConnectionString<T>() where T : DbConnectionStringBuilder
 		{
 			try

@@ -39,6 +39,7 @@ public class UpdateScenario
 			_.Status("Scenario preparation...");
 			Logger.WriteLineDebug("Preparing update scenario:");
 			_macros = GetMacros();
+			MacrosApplier.CommonMacros = _macros;
 			_parameters = GetScenarioParameters();
 			_steps = GetScenarioSteps();
 

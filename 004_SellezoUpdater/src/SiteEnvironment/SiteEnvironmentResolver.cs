@@ -93,11 +93,11 @@ namespace Sellezo.Updater.SiteEnvironment
         public static Func<bool> GetManageHosting { get; set; } = static () => true;
 
         /// <summary>
-        /// Hosting rows ask for UpdateFiles only when hosting is managed; otherwise they are
+        /// Hosting rows ask for Update only when hosting is managed; otherwise they are
         /// reported but no command needs them.
         /// </summary>
         private EnvironmentUsage HostingRequiredFor =>
-            _manageHosting ? EnvironmentUsage.UpdateFiles : EnvironmentUsage.None;
+            _manageHosting ? EnvironmentUsage.Update : EnvironmentUsage.None;
 
         private readonly IisSiteReader _iisSiteReader;
         private readonly KestrelPortsReader _kestrelPortsReader;
@@ -372,9 +372,9 @@ namespace Sellezo.Updater.SiteEnvironment
         /// <summary>
         /// Masks for the commands that need a value, used as each row's RequiredFor.
         /// </summary>
-        private const EnvironmentUsage AllCommands = EnvironmentUsage.UpdateFiles | EnvironmentUsage.Download | EnvironmentUsage.UpdateDatabase;
-        private const EnvironmentUsage UpdateAndDownload = EnvironmentUsage.UpdateFiles | EnvironmentUsage.Download;
-        private const EnvironmentUsage UpdateAndDatabase = EnvironmentUsage.UpdateFiles | EnvironmentUsage.UpdateDatabase;
+        private const EnvironmentUsage AllCommands = EnvironmentUsage.Update | EnvironmentUsage.Download | EnvironmentUsage.Database;
+        private const EnvironmentUsage UpdateAndDownload = EnvironmentUsage.Update | EnvironmentUsage.Download;
+        private const EnvironmentUsage UpdateAndDatabase = EnvironmentUsage.Update | EnvironmentUsage.Database;
 
         /// <summary>
         /// Must run first, because every later step checks SiteRoot, ApplicationType or WebConfig.
@@ -387,7 +387,7 @@ namespace Sellezo.Updater.SiteEnvironment
             var webRoot = ResolveWebRootDirectory(webRootDirectory);
             // The row for WebRootDirectory is added whether or not the directory exists; only
             // SiteRoot depends on the check.
-            state.Add(CreateRow(WebRootDirectoryKey, webRoot, ValueOrigin.Configured, AllCommands,
+            state.Add(CreateRow(WebRootDirectoryKey, webRoot, ValueOrigin.Config, AllCommands,
                 "Set 'WebRootDirectory' in sellezo.json to the root directory of the site."));
             state.WebRootDirectory = webRootDirectory;
             state.SiteRoot = webRoot.IsFound ? webRootDirectory : null;
@@ -395,7 +395,7 @@ namespace Sellezo.Updater.SiteEnvironment
             var applicationType = state.SiteRoot == null
                 ? SourceValue.NotRead("'WebRootDirectory' is not usable")
                 : SiteFilesReader.ReadApplicationType(state.SiteRoot);
-            state.Add(CreateRow(ApplicationTypeKey, applicationType, ValueOrigin.Detected, AllCommands, FixWebRootDirectory));
+            state.Add(CreateRow(ApplicationTypeKey, applicationType, ValueOrigin.Site, AllCommands, FixWebRootDirectory));
             if (applicationType.IsFound)
             {
                 // Relies on ReadApplicationType returning an ApplicationType enum name when found,
@@ -429,7 +429,7 @@ namespace Sellezo.Updater.SiteEnvironment
             if (configured == null)
             {
                 state.Version = site.Value;
-                state.Add(CreateRow(VersionKey, site, ValueOrigin.Detected, UpdateAndDownload, FixSiteVersion));
+                state.Add(CreateRow(VersionKey, site, ValueOrigin.Site, UpdateAndDownload, FixSiteVersion));
                 return;
             }
 
@@ -439,7 +439,7 @@ namespace Sellezo.Updater.SiteEnvironment
             {
                 state.Add(CreateRow(VersionKey,
                     SourceValue.Missing(ConfigSource, $"'{configured}' set in sellezo.json is not a version"),
-                    ValueOrigin.Configured, UpdateAndDownload, FixInConfig(VersionKey)));
+                    ValueOrigin.Config, UpdateAndDownload, FixInConfig(VersionKey)));
                 return;
             }
 
@@ -449,13 +449,13 @@ namespace Sellezo.Updater.SiteEnvironment
             bool siteUnreadable = !site.IsFound && !site.IsDependent;
             // When the site is readable, the source shows both values. For example, a configured
             // 8.1.0 over a site at 8.0.3 gives the source "sellezo.json (the site: 8.0.3)". An
-            // unreadable site turns the row into a problem that only UpdateFiles needs, so a
+            // unreadable site turns the row into a problem that only Update needs, so a
             // download can still start from the configured version.
             var value = siteUnreadable
                 ? SourceValue.Missing(site.Source, $"{site.Problem}, and the update works from the site's own version")
                 : SourceValue.Found(configured, site.IsFound ? $"{ConfigSource} (the site: {site.Value})" : ConfigSource);
-            state.Add(CreateRow(VersionKey, value, ValueOrigin.Configured,
-                siteUnreadable ? EnvironmentUsage.UpdateFiles : UpdateAndDownload,
+            state.Add(CreateRow(VersionKey, value, ValueOrigin.Config,
+                siteUnreadable ? EnvironmentUsage.Update : UpdateAndDownload,
                 "Point 'WebRootDirectory' in sellezo.json at the root directory of an intact site; 'Version' in sellezo.json only sets where a download starts."));
         }
 
@@ -482,7 +482,7 @@ namespace Sellezo.Updater.SiteEnvironment
 
             state.DbEngine = engine;
             state.Add(CreateRow(DbEngineTypeKey, value,
-                configured != null ? ValueOrigin.Configured : ValueOrigin.Detected, AllCommands,
+                configured != null ? ValueOrigin.Config : ValueOrigin.Site, AllCommands,
                 configured != null ? FixInConfig(DbEngineTypeKey) : SetInConfig(DbEngineTypeKey)));
         }
 
@@ -588,7 +588,7 @@ namespace Sellezo.Updater.SiteEnvironment
             // credentials from the site's string.
             state.SiteConnectionString = site.Value.Value;
             var row = CreateRow(ConnectionStringKey, value,
-                configured != null ? ValueOrigin.Configured : ValueOrigin.Detected, UpdateAndDatabase, fix);
+                configured != null ? ValueOrigin.Config : ValueOrigin.Site, UpdateAndDatabase, fix);
             // The row's value is masked after the row is built, so stored state keeps the real
             // string while the report does not show it as read.
             state.Add(row with { Value = DbConnectionParts.Mask(row.Value) });
@@ -597,12 +597,12 @@ namespace Sellezo.Updater.SiteEnvironment
         private static void ResolveCurrentSchemaName(ResolutionState state)
         {
             // Without a web config the schema name is not read. The row is needed only for
-            // UpdateFiles, and its remedy points at the site's web config.
+            // Update, and its remedy points at the site's web config.
             var value = state.WebConfig == null
                 ? SourceValue.NotRead(ApplicationTypeUnknown)
                 : state.WebConfig.CurrentSchemaName;
             state.CurrentSchemaName = value.Value;
-            state.Add(CreateRow(CurrentSchemaNameKey, value, ValueOrigin.Detected, EnvironmentUsage.UpdateFiles,
+            state.Add(CreateRow(CurrentSchemaNameKey, value, ValueOrigin.Site, EnvironmentUsage.Update,
                 "Check the web config of the site."));
         }
 
@@ -703,11 +703,11 @@ namespace Sellezo.Updater.SiteEnvironment
             }
 
             state.Add(CreateRow(HostingTypeKey, value,
-                configured != null ? ValueOrigin.Configured : ValueOrigin.Detected, UpdateAndDatabase, fix));
+                configured != null ? ValueOrigin.Config : ValueOrigin.Site, UpdateAndDatabase, fix));
         }
 
         private EnvironmentValue CreateIisProblemRow(string key, string problem, string remedy) =>
-            CreateRow(key, SourceValue.Missing(IisSource, problem), ValueOrigin.Detected, HostingRequiredFor, remedy);
+            CreateRow(key, SourceValue.Missing(IisSource, problem), ValueOrigin.Site, HostingRequiredFor, remedy);
 
         /// <summary>
         /// Site and ApplicationPool always get a row each, found or not, and both carry the same
@@ -718,8 +718,8 @@ namespace Sellezo.Updater.SiteEnvironment
             if (state.SiteRoot == null)
             {
                 var notRead = SourceValue.NotRead("'WebRootDirectory' is not usable");
-                state.Add(CreateRow(SiteKey, notRead, ValueOrigin.Detected, HostingRequiredFor, FixWebRootDirectory));
-                state.Add(CreateRow(ApplicationPoolKey, notRead, ValueOrigin.Detected, HostingRequiredFor, FixWebRootDirectory));
+                state.Add(CreateRow(SiteKey, notRead, ValueOrigin.Site, HostingRequiredFor, FixWebRootDirectory));
+                state.Add(CreateRow(ApplicationPoolKey, notRead, ValueOrigin.Site, HostingRequiredFor, FixWebRootDirectory));
                 return;
             }
 
@@ -754,7 +754,7 @@ namespace Sellezo.Updater.SiteEnvironment
             state.SiteName = application.SiteName;
             state.ApplicationPoolName = application.ApplicationPoolName;
             state.IisApplicationPath = application.Path;
-            state.Add(CreateRow(SiteKey, SourceValue.Found(application.SiteName, locator), ValueOrigin.Detected,
+            state.Add(CreateRow(SiteKey, SourceValue.Found(application.SiteName, locator), ValueOrigin.Site,
                 HostingRequiredFor, FixIisPhysicalPath));
 
             // An application with a blank pool name still names the site, and only the
@@ -763,7 +763,7 @@ namespace Sellezo.Updater.SiteEnvironment
                 ? SourceValue.Missing(locator,
                     $"the IIS application '{application.SiteName}{application.Path}' has no application pool")
                 : SourceValue.Found(application.ApplicationPoolName, locator);
-            state.Add(CreateRow(ApplicationPoolKey, pool, ValueOrigin.Detected, HostingRequiredFor,
+            state.Add(CreateRow(ApplicationPoolKey, pool, ValueOrigin.Site, HostingRequiredFor,
                 "Assign an application pool to the site's IIS application."));
         }
 
@@ -783,7 +783,7 @@ namespace Sellezo.Updater.SiteEnvironment
                     ports == null
                         ? SourceValue.Missing(ConfigSource, $"'{configured}' set in sellezo.json is not a comma-separated list of ports")
                         : SourceValue.Found(ports, ConfigSource),
-                    ValueOrigin.Configured, HostingRequiredFor, FixInConfig(KestrelPortsKey)));
+                    ValueOrigin.Config, HostingRequiredFor, FixInConfig(KestrelPortsKey)));
                 return;
             }
 
@@ -793,7 +793,7 @@ namespace Sellezo.Updater.SiteEnvironment
                 ? SourceValue.NotRead("'WebRootDirectory' is not usable")
                 : _kestrelPortsReader.Read(state.SiteRoot);
             state.KestrelPorts = read.Value;
-            state.Add(CreateRow(KestrelPortsKey, read, ValueOrigin.Detected, HostingRequiredFor, SetInConfig(KestrelPortsKey)));
+            state.Add(CreateRow(KestrelPortsKey, read, ValueOrigin.Site, HostingRequiredFor, SetInConfig(KestrelPortsKey)));
         }
 
         /// <summary>
@@ -871,7 +871,7 @@ namespace Sellezo.Updater.SiteEnvironment
         {
             var (value, fix) = CheckWorkDirectory(GetConfigValue(state, WorkDirectoryKey));
             state.WorkDirectory = value.Value;
-            state.Add(CreateRow(WorkDirectoryKey, value, ValueOrigin.Configured, UpdateAndDownload, fix));
+            state.Add(CreateRow(WorkDirectoryKey, value, ValueOrigin.Config, UpdateAndDownload, fix));
             if (!value.IsFound)
             {
                 state.Add(CreateUnusedRow(InstallPackagesPathKey, "depends on 'WorkDirectory'"));
@@ -907,7 +907,7 @@ namespace Sellezo.Updater.SiteEnvironment
                 value = SourceValue.Found(isSecret ? MaskedValue : configured, ConfigSource);
             }
 
-            state.Add(CreateRow(key, value, ValueOrigin.Configured, EnvironmentUsage.Download, SetInConfig(key)));
+            state.Add(CreateRow(key, value, ValueOrigin.Config, EnvironmentUsage.Download, SetInConfig(key)));
         }
 
         /// <summary>

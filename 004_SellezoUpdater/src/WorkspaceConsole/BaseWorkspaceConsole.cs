@@ -86,6 +86,7 @@ namespace Sellezo.Updater.WorkspaceConsole
 
 		public string CurrentSchemaName
 		{
+			get => DbConfigNode.Attributes["currentSchemaName"]?.Value;
 			set
 			{
 				XmlNode node = DbConfigNode;

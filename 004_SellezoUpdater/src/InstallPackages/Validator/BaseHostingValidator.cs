@@ -12,7 +12,7 @@ public abstract class BaseHostingValidator : IInstallPackageValidator
 	{
 		return hostingType switch
 		{
-			HostingType.Iis => new IisValidator(),
+			HostingType.IIS => new IisValidator(),
 			_ => null
 		};
 	}

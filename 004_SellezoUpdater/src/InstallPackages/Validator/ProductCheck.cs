@@ -212,9 +212,9 @@ public sealed class ProductCheck
          ? null
          : engineType switch
          {
-            DbEngineType.MSSQL or DbEngineType.MSSQL_Cloud => MsSqlTemplate,
+            DbEngineType.MsSql or DbEngineType.AzureSql => MsSqlTemplate,
             DbEngineType.Oracle => OracleTemplate,
-            DbEngineType.Postgre => PostgreSqlTemplate,
+            DbEngineType.PostgreSql => PostgreSqlTemplate,
             _ => null
          };
    }

@@ -73,6 +73,10 @@ public sealed partial class KestrelPortsReader
     /// </summary>
     private readonly IReadOnlyList<string> _systemdUnitDirectories;
 
+    public KestrelPortsReader() : this(Environment.GetEnvironmentVariable, SystemdUnitLoadPath)
+    {
+    }
+
     public KestrelPortsReader(Func<string, string?> getEnvironmentVariable, IReadOnlyList<string> systemdUnitDirectories)
     {
         _getEnvironmentVariable = getEnvironmentVariable ?? throw new ArgumentNullException(nameof(getEnvironmentVariable));

@@ -44,7 +44,7 @@ public sealed class SiteFixture
 			$"<configuration>{general}<connectionStrings configSource=\"../ConnectionStrings.config\" /><runtime /></configuration>");
 		WriteConnectionStrings(5432);
 		File.WriteAllText(Path.Combine(WebRoot, "appsettings.json"),
-			$$$"""{"Kestrel":{"Endpoints":{"Http":{"Url":"http://127.0.0.1:{{{Port}}}"}}}}""");
+			"{\"Kestrel\":{\"Endpoints\":{\"Http\":{\"Url\":\"http://127.0.0.1:" + Port + "\"}}}}");
 		SellezoJson["WebRootDirectory"] = WebRoot;
 		SellezoJson["WorkDirectory"] = WorkDirectory;
 		WriteAppSettings("{}");

@@ -10,7 +10,7 @@ namespace Sellezo.Updater.Common;
 
 public class ExtendedLogCollector : ILogCollector
 {
-    public string LogDirectory { get; set; } = UpdaterConfig.BaseDirectory;
+    public string LogDirectory { get; set; } = Directory.GetCurrentDirectory();
     public void CollectLogs(string destinationPath)
     {
         ExtendedConsole.WriteLineInfo("Extended logs:");

@@ -25,8 +25,8 @@ public sealed class UpdateTerminationInterceptor : IDisposable
 
 
     /// <summary>
-    /// Set only by the Ctrl+C handler, so the exit handlers that run next, possibly on other
-    /// threads, skip repeating the warning; volatile makes that write visible to them.
+    /// Set by the Ctrl+C handler or the first exit handler that warns, so the handlers that run
+    /// next, possibly on other threads, skip repeating the warning; volatile makes that write visible to them.
     /// </summary>
     private volatile bool _interruptionConfirmed;
 
@@ -94,6 +94,7 @@ public sealed class UpdateTerminationInterceptor : IDisposable
             return;
         }
 
+        _interruptionConfirmed = true;
         WriteInterruptionMessage("Process unloading");
     }
 
@@ -112,6 +113,7 @@ public sealed class UpdateTerminationInterceptor : IDisposable
             return;
         }
 
+        _interruptionConfirmed = true;
         WriteInterruptionMessage("Process exit");
     }
 

@@ -38,9 +38,11 @@ public sealed class UpdateTests : IDisposable
 		"{\"Steps\":[{\"Type\":\"CopyFile\",\"Params\":{\"Path\":\"${PkgBinariesPath}\",\"Mask\":\"*\"}}," +
 		$"{{\"Type\":\"InvokePostgreSql\",\"Params\":{{\"SQLCommand\":\"{sql}\"}},\"ErrorAction\":\"Stop\"}}]}}");
 
+	private void WriteSellezoJson() => File.WriteAllText(Path.Combine(_site.WorkingDirectory, "sellezo.json"), JsonSerializer.Serialize(_site.SellezoJson));
+
 	private (int ExitCode, string Output) Run(params string[] args)
 	{
-		File.WriteAllText(Path.Combine(_site.WorkingDirectory, "sellezo.json"), JsonSerializer.Serialize(_site.SellezoJson));
+		WriteSellezoJson();
 		return UpdaterProcess.Run(_site.WorkingDirectory, _hub.Environment, args);
 	}
 
@@ -158,6 +160,27 @@ public sealed class UpdateTests : IDisposable
 
 		Assert.Equal(0, exitCode);
 		Assert.Contains("The site is already up to date; nothing was changed.", output);
+	}
+
+	[Fact]
+	public void Ctrl_C_during_the_update_reminds_to_roll_back()
+	{
+		Scenario("SELECT pg_sleep(30)");
+		WriteSellezoJson();
+		var start = new ProcessStartInfo("dotnet", [Path.Combine(UpdaterProcess.BaseDirectory, "Sellezo.Updater.dll"), "update", "-s"])
+			{ WorkingDirectory = _site.WorkingDirectory, RedirectStandardOutput = true };
+		start.Environment["SSL_CERT_FILE"] = _hub.CertificatePath;
+		using var process = Process.Start(start)!;
+		string? line;
+		while ((line = process.StandardOutput.ReadLine()) != null && !line.Contains("Processing step 'invoke DB query'"))
+		{
+		}
+		Tool("kill", "-INT", process.Id.ToString());
+		string output = process.StandardOutput.ReadToEnd();
+		process.WaitForExit();
+
+		Assert.Equal(1, process.ExitCode);
+		Assert.Single(Regex.Matches(output, "Reminder: roll back all changes before restarting the update process."));
 	}
 
 	public void Dispose()

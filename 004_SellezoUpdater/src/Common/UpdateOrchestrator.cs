@@ -137,7 +137,7 @@ namespace Sellezo.Updater.Common
 
 			EnsureDownloadCanRun(environment);
 			Logger.WriteLineInfo("Some required update packages or scenarios are missing or outdated. Starting the automatic download...\n");
-			// Example: when Version was resolved from a default, DownloadStartsFromTheSiteVersion
+			// Example: when Version was set in sellezo.json, DownloadStartsFromTheSiteVersion
 			// is false, so an empty download does not prove the site current and availability is
 			// checked again below.
 			if (DownloadInstallPackages(installConfig, environment).NothingToDownload && DownloadStartsFromTheSiteVersion(environment))
@@ -167,10 +167,10 @@ namespace Sellezo.Updater.Common
 
 		static bool DownloadStartsFromTheSiteVersion(ResolvedEnvironment environment)
 		{
-			// True unless a Version value with Default origin exists; a missing Version entry also
+			// True unless a Version value with Config origin exists; a missing Version entry also
 			// yields true.
 			return !environment.Values.Any(value =>
-				value.Key == VersionConfigKey && value.Origin == ValueOrigin.Default);
+				value.Key == VersionConfigKey && value.Origin == ValueOrigin.Config);
 		}
 
 		static string BuildMissingAfterDownloadDetails(IInstallConfig installConfig, ResolvedEnvironment environment)

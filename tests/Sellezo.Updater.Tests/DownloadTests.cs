@@ -33,10 +33,8 @@ public class DownloadTests
 		site.WriteAppSettings(JsonSerializer.Serialize(new { downloader = new {
 			HubReleasesUrl = hub.Url + "/releases", DeliveryUrl = hub.Url + "/delivery", ResKitUrl = hub.Url + "/reskit/ResKit.zip",
 			VersionManifestUrl = hub.Url + "/versions.json", MaxAttempts = 1 } }));
-		foreach (var (k, v) in new[] { ("Product", "Sellezo"), ("Locale", "ENU"), ("HubUser", HubFixture.User), ("HubPassword", HubFixture.Password), (key ?? "Locale", value ?? "ENU") })
-		{
-			site.SellezoJson[k] = v;
-		}
+		site.SellezoJson["Locale"] = "ENU";
+		site.SellezoJson[key ?? "Locale"] = value ?? "ENU";
 		File.WriteAllText(Path.Combine(site.WorkingDirectory, "sellezo.json"), JsonSerializer.Serialize(site.SellezoJson));
 		var (code, output) = UpdaterProcess.Run(site.WorkingDirectory, hub.Environment, ["download", .. args]);
 		string packages = Path.Combine(site.WorkDirectory, "InstallPackages");

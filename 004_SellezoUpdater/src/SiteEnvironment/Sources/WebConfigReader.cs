@@ -85,8 +85,8 @@ public static class WebConfigReader
 	}
 
 	/// <summary>
-	/// engineType is a .NET type name (e.g. "Norlelia.Core.DB.MSSqlServer.MSSqlDBEngine,
-	/// Norlelia.Core.DB, Version=..."); the engine name is the third element of its dot-separated
+	/// engineType is a .NET type name (e.g. "Norlelia.Core.MsSql.MsSqlEngine,
+	/// Norlelia.Core.MsSql, Version=...", gives "MsSql"); the engine name is the third element of its dot-separated
 	/// type name.
 	///
 	/// <para>Only the type name is read: the assembly part after the first comma is split off first.</para>

@@ -38,7 +38,7 @@ public sealed class SiteFixture
 		UpdaterProcess.Copy(UpdaterProcess.OutputOf("stubs/Norlelia.WebHost"), WebRoot);
 		File.Copy(Path.Combine(UpdaterProcess.OutputOf("stubs/Norlelia.Common"), "Norlelia.Common.dll"), Path.Combine(WebRoot, "Norlelia.Common.dll"), true);
 		UpdaterProcess.Copy(UpdaterProcess.OutputOf("stubs/Norlelia.Tools.WorkspaceConsole"), Path.Combine(WebRoot, "WorkspaceConsole"));
-		string general = "<norlelia><db><general connectionStringName=\"db\" currentSchemaName=\"public\" engineType=\"Norlelia.Core.PostgreSql.PostgreSqlEngine, Norlelia.Core\" /></db></norlelia>";
+		string general = "<norlelia><db><general connectionStringName=\"db\" currentSchemaName=\"public\" engineType=\"Norlelia.Core.PostgreSql.PostgreSqlEngine, Norlelia.Core.PostgreSql, Version=8.0.0.0, Culture=neutral, PublicKeyToken=null\" /></db></norlelia>";
 		File.WriteAllText(Path.Combine(WebRoot, "Norlelia.WebHost.dll.config"), $"<configuration>{general}</configuration>");
 		File.WriteAllText(Path.Combine(WebRoot, "WorkspaceConsole", "Norlelia.Tools.WorkspaceConsole.dll.config"),
 			$"<configuration>{general}<connectionStrings configSource=\"../ConnectionStrings.config\" /><runtime /></configuration>");
@@ -47,6 +47,9 @@ public sealed class SiteFixture
 			"{\"Kestrel\":{\"Endpoints\":{\"Http\":{\"Url\":\"http://127.0.0.1:" + Port + "\"}}}}");
 		SellezoJson["WebRootDirectory"] = WebRoot;
 		SellezoJson["WorkDirectory"] = WorkDirectory;
+		SellezoJson["Product"] = "Sellezo";
+		SellezoJson["HubUser"] = "hubuser";
+		SellezoJson["HubPassword"] = "hubpassword";
 		WriteAppSettings("{}");
 		if (database)
 		{
@@ -65,6 +68,9 @@ public sealed class SiteFixture
 			  <add name="redis" connectionString="host=127.0.0.1;port=6379;db={RedisDb}" />
 			</connectionStrings>
 			""");
+
+	/// <summary>The program's log files in the working directory: its lines as written, unwrapped.</summary>
+	public string Log => string.Concat(Directory.GetFiles(WorkingDirectory, "UpdateExtendedLog-*.txt").Order().Select(File.ReadAllText));
 
 	public void WriteAppSettings(string json) => File.WriteAllText(Path.Combine(WorkingDirectory, "appsettings.json"), json);
 

@@ -304,7 +304,7 @@ namespace Sellezo.Updater
 		}
 
 		/// <summary>
-		/// NetFramework gives NetFxSiteInfo and NetCore or Net gives NetCoreSiteInfo; an unresolved (null)
+		/// NetFramework gives NetFxSiteInfo and NetCore gives NetCoreSiteInfo; an unresolved (null)
 		/// type is an ArgumentException and any other value a PlatformNotSupportedException.
 		/// </summary>
 		public static BaseSiteInfo CreateSiteInfo(ResolvedEnvironment environment) {
@@ -316,7 +316,6 @@ namespace Sellezo.Updater
 				case ApplicationType.NetFramework:
 					return new NetFxSiteInfo(environment);
 				case ApplicationType.NetCore:
-				case ApplicationType.Net:
 					return new NetCoreSiteInfo(environment);
 				case null:
 					throw new ArgumentException(

@@ -1,6 +1,6 @@
 /*
  * Holds the fixed file and folder names of a deployed site and derives paths from the web root by
- * application type. Every type other than NetCore and Net falls to the framework layout.
+ * application type. Every type other than NetCore falls to the framework layout.
  */
 using System.IO;
 using Sellezo.Updater.Configuration;
@@ -16,31 +16,31 @@ namespace Sellezo.Updater
 		public static string NetAppSettingsFileName => "appsettings.json";
 
 		/// <summary>
-		/// NetCore and Net use the host assembly name plus ".config", and every other type uses
+		/// NetCore uses the host assembly name plus ".config", and every other type uses
 		/// Web.config.
 		/// </summary>
 		public static string GetWebConfigFileName(ApplicationType applicationType) =>
 			applicationType switch {
-				ApplicationType.NetCore or ApplicationType.Net => $"{NetHostFileName}.config",
+				ApplicationType.NetCore => $"{NetHostFileName}.config",
 				_ => "Web.config"
 			};
 
 		/// <summary>
-		/// For a web root of C:\site, NetCore and Net give C:\site and NetFramework gives C:\site\bin.
+		/// For a web root of C:\site, NetCore gives C:\site and NetFramework gives C:\site\bin.
 		/// </summary>
 		public static string GetBinDirectory(string webRootDirectory, ApplicationType applicationType) =>
 			applicationType switch {
-				ApplicationType.NetCore or ApplicationType.Net => webRootDirectory,
+				ApplicationType.NetCore => webRootDirectory,
 				_ => Path.Combine(webRootDirectory, "bin")
 			};
 
 		/// <summary>
-		/// The framework web app lives in a fixed subfolder of the web root, while NetCore and Net use the
+		/// The framework web app lives in a fixed subfolder of the web root, while NetCore uses the
 		/// root itself.
 		/// </summary>
 		public static string GetWebAppRootDirectory(string webRootDirectory, ApplicationType applicationType) =>
 			applicationType switch {
-				ApplicationType.NetCore or ApplicationType.Net => webRootDirectory,
+				ApplicationType.NetCore => webRootDirectory,
 				_ => Path.Combine(webRootDirectory, NetFrameworkAppDirectoryName)
 			};
 	}

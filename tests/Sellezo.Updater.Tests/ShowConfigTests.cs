@@ -14,7 +14,7 @@ public class ShowConfigTests
 		var (exitCode, _) = site.Run(verb, "-s");
 		string log = site.Log;
 		Assert.Equal(0, exitCode);
-		Assert.Contains("ApplicationType | Net | Site |", log);
+		Assert.Contains("ApplicationType | NetCore | Site |", log);
 		Assert.Contains("Version | 8.0.0 | Site |", log);
 		Assert.Contains("DbEngineType | postgresql | Site |", log);
 		Assert.Contains($"ConnectionString | server=127.0.0.1;port=5432;database={site.DatabaseName};user id=****;password=**** | Site |", log);

@@ -38,7 +38,7 @@ namespace Sellezo.Updater.Prerequisites
 					var regex = new Regex("(?<version>[0-9.]+)(\\s)+(?<path>\\[[\\w:\\s\\/\\\\\\.\\-]+\\])");
 					return rows.Select(row => regex.Match(row))
 						.Select(m => m.Groups["version"].Value)
-						.Max();
+						.MaxBy(v => Version.TryParse(v, out var parsed) ? parsed : null);
 				}
 				catch
 				{

@@ -1,6 +1,6 @@
 /*
  * Oracle prerequisite: construction checks the connection string with the Oracle builder and reads
- * the server version once. Check passes only when that version is strictly above the expected one.
+ * the server version once. Check passes when that version is equal to or above the expected one.
  * It also throws when the recycle bin is on, unless a feature turns that into a warning.
  */
 using Oracle.ManagedDataAccess.Client;
@@ -56,9 +56,8 @@ public class Oracle : Database
     {
         bool actual = Version.TryParse(ActualVersion, out var actualVersion);
         bool expected = Version.TryParse(ExpectedVersion, out var expectedVersion);
-        // Strictly greater, so an actual version equal to the expected one fails, and a string
-        // that does not parse also gives false.
-        bool check = actualVersion > expectedVersion;
+        // A string that does not parse gives false.
+        bool check = actualVersion >= expectedVersion;
         // Runs after the comparison and throws whatever the version result is.
         CheckRecycleBinStatus();
         return actual && expected && check;

@@ -1,7 +1,7 @@
 /*
  * PostgreSQL prerequisite: construction checks the connection string with the Npgsql builder and
- * reads the server version once. Check passes only when that version is strictly above the
- * expected one.
+ * reads the server version once. Check passes when that version is equal to or above the expected
+ * one.
  */
 using Npgsql;
 
@@ -34,9 +34,7 @@ public class PostgreSql : Database
     {
         bool actual = Version.TryParse(ActualVersion, out var actualVersion);
         bool expected = Version.TryParse(ExpectedVersion, out var expectedVersion);
-        // Equal versions fail: with expected 15.4, actual 15.4 gives false and actual 16.1 gives
-        // true.
-        bool check = actualVersion > expectedVersion;
+        bool check = actualVersion >= expectedVersion;
         return actual && expected && check;
     }
 

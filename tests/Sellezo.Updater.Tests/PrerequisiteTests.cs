@@ -15,7 +15,8 @@ public sealed class PrerequisiteTests : IDisposable
 	private string Update(bool passes, string prerequisite)
 	{
 		site.WriteAppSettings("{\"prerequisites\":[" + prerequisite + "]}");
-		var (exitCode, output) = site.Run("update", "-s");
+		int exitCode = site.Run("update", "-s").ExitCode;
+		string output = site.Log;
 		if (passes)
 		{
 			Assert.Contains("Checking prerequisites: successful", output);

@@ -14,7 +14,7 @@ public static class UpdaterProcess
 
 	/// <summary>Debug or Release, as the tests themselves were built.</summary>
 	public static string BuildConfiguration { get; } =
-		new DirectoryInfo(AppContext.BaseDirectory).Parent!.Parent!.Name;
+		new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
 
 	public static string BaseDirectory => Installed.Value;
 

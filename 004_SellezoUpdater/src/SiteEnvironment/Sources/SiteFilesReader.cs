@@ -51,7 +51,7 @@ public static class SiteFilesReader
 		{
 			// The source recorded is the host file path, not the web root, so messages point at
 			// the file that decided the type.
-			return SourceValue.Found("Net", netHostApp);
+			return SourceValue.Found("NetCore", netHostApp);
 		}
 
 		if (isNetFramework)

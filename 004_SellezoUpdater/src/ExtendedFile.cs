@@ -16,12 +16,12 @@ namespace Sellezo.Updater {
 		public static IUpdaterLogger Logger { get; set; } = new NoOpLogger();
 
 		/// <summary>
-		/// A file source is copied straight to destinationPath, which must then be a file path; a
-		/// folder source is copied recursively, and any other path throws FileNotFoundException.
+		/// A file source is copied to destinationPath, or into it when that is a folder; a folder
+		/// source is copied recursively, and any other path throws FileNotFoundException.
 		/// </summary>
 		public static void CopyFiles(string sourcePath, string destinationPath, string mask="*", bool onlyDiff = false) {
 			if (File.Exists(sourcePath)) {
-				File.Copy(sourcePath, destinationPath, true);
+				File.Copy(sourcePath, Directory.Exists(destinationPath) ? Path.Combine(destinationPath, Path.GetFileName(sourcePath)) : destinationPath, true);
 				return;
 			}
 
@@ -53,9 +53,9 @@ namespace Sellezo.Updater {
 			}
 		}
 
-		public static void RecursiveDelete(string directory, string mask="*", bool ignoreError=false) {
+		public static void RecursiveDelete(string directory, string mask="*", bool ignoreError=false, bool keepRoot=false) {
 			var directories = new DirectoryInfo(directory);
-			RecursiveDeleteInternal(directories, mask, ignoreError);
+			RecursiveDeleteInternal(directories, mask, ignoreError, keepRoot);
 		}
 
 		public static void EnsureDirectoryExists(this string path) {
@@ -75,7 +75,7 @@ namespace Sellezo.Updater {
 		/// fails on a non-empty folder, and read-only flags are cleared so file deletion is not
 		/// refused.
 		/// </summary>
-		private static void RecursiveDeleteInternal(DirectoryInfo baseDir, string mask="*", bool ignoreError = false) {
+		private static void RecursiveDeleteInternal(DirectoryInfo baseDir, string mask="*", bool ignoreError = false, bool keepRoot = false) {
 			if (!baseDir.Exists)
 				return;
 			foreach (DirectoryInfo dir in baseDir.EnumerateDirectories(mask)) {
@@ -96,6 +96,8 @@ namespace Sellezo.Updater {
 				}
 			}
 
+			if (keepRoot)
+				return;
 			if (ignoreError) {
 				// Names are gathered before the delete attempt so the warning can show what kept
 				// the folder non-empty, e.g. files left out by the mask.

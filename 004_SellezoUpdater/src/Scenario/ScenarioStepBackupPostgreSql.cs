@@ -30,7 +30,7 @@ public class ScenarioStepBackupPostgreSql(
 		// null when it reaches Backup.
 		Dictionary<string, string> properties = new()
 		{
-			["BackupPath"] = GetParameter("BackupPath"),
+			["DbDirectory"] = GetParameter("BackupPath"),
 			["PGOPTIONS"] = GetParameter("PGOPTIONS")
 		};
 

@@ -16,7 +16,7 @@ public class ScenarioStepBackupSqlServer : ScenarioStepInvokeSql
 	{
 		var backupParameters = new Dictionary<string, string>
 			{
-				{ "BackupPath", GetParameter("BackupPath") },
+				{ "DbDirectory", GetParameter("BackupPath") },
 				{ "Frequency", GetParameter("Frequency") }
 			};
 		return Repository.Backup(backupParameters);

@@ -49,7 +49,7 @@ public abstract class ScenarioStepFileSystem : ScenarioStep
             Logger.WriteLineProgressWithSpinner(ctx =>
             {
                 ctx.Status("Removing files...");
-                ExtendedFile.RecursiveDelete(path, mask, ignoreError);
+                ExtendedFile.RecursiveDelete(path, mask, ignoreError, true);
             });
 
             result = true;

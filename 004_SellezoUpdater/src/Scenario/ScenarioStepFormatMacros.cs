@@ -23,7 +23,7 @@ public class ScenarioStepFormatMacros : ScenarioStep
         Logger.WriteLineWarning("FormatMacros is obsolete scenario step.\n" +
                                 "Use ReplaceMacros scenario step");
         var file = GetParameter("File");
-        var regex = new Regex(@"(?<path>(?<disk>[a-zA-Z]:\\)?(?<directory>[\w\-\.\\\/]+)?)(?<mask>[\w\.*]+)");
+        var regex = new Regex(@"(?<path>(?<disk>[a-zA-Z]:\\)?(?<directory>[\w\-\.\\\/]+[\\\/])?)(?<mask>[\w\.*]+)");
         var groups = regex.Match(file).Groups;
         _path = Path.Combine(SiteInfo.WebRootDirectory, groups["path"].Value);
         _mask = groups["mask"].Value;

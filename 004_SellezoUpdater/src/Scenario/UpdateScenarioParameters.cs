@@ -29,7 +29,7 @@ public class UpdateScenarioParameters
 		_jsonScenario = jsonScenario;
 		_siteInfo = siteInfo;
 		_pkgInfo = pkgInfo;
-		Parameters = initialMacros;
+		Parameters = new Dictionary<string, string>(initialMacros);
 		InitializeParameters();
 		ShowParameters();
 	}

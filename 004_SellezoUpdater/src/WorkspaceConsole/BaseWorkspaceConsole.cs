@@ -290,7 +290,7 @@ namespace Sellezo.Updater.WorkspaceConsole
 			{
 				process.Start();
 				process.WaitForExit();
-				ExitCode wsExitCode = (ExitCode)process.ExitCode;
+				ExitCode wsExitCode = (ExitCode)(sbyte)process.ExitCode;
 				process.Close();
 				result = CheckExitCode(wsExitCode);
 			}

@@ -15,10 +15,6 @@ public sealed class RollbackMarkerTests : IDisposable
 		_site.WriteAppSettings("""{"features":{"CheckRollback":"true"},"AllowedStepTypes":["InvokePostgreSql"]}""");
 		string scenario = Path.Combine(_site.WorkDirectory, "InstallPackages", "8_1_0", "Scenario");
 		Directory.CreateDirectory(scenario);
-		// The package's workspace console config holds the connection string the update writes into it.
-		string console = Path.Combine(_site.WebRoot, "WorkspaceConsole", "Norlelia.Tools.WorkspaceConsole.dll.config");
-		File.WriteAllText(console, File.ReadAllText(console).Replace("<connectionStrings configSource=\"../ConnectionStrings.config\" />",
-			"<connectionStrings><add name=\"db\" connectionString=\"\" /></connectionStrings>"));
 		ZipFile.CreateFromDirectory(_site.WebRoot, Path.Combine(scenario, "..", "site.zip"));
 		File.WriteAllText(Path.Combine(scenario, "seen.sql"), "create table \"Seen\" as select \"Code\" from \"SysSettings\";");
 		File.WriteAllText(Path.Combine(scenario, "UpdateScenario.json"),

@@ -8,14 +8,12 @@ public class ScenarioStepTests
 {
 	private const string Types = "\"CopyFile\",\"CopyConfigurationFile\",\"RemoveFile\",\"BackupClientStaticContent\",\"RestoreClientStaticContent\",\"ReplaceMacros\",\"FormatMacros\",\"InvokePostgreSql\",\"BackupPostgreSql\",\"PowerShell\",\"WorkspaceConsole\",\"InvokeSql\",\"BackupSqlServer\",\"InvokeOracleSql\",\"BackupOracle\",\"Bogus\"";
 
-	/// <summary>Makes the site (its console config holds its own connection string, as the code edits it) and
+	/// <summary>Makes the site and
 	/// the 8_1_0 package: the site's files with <paramref name="change"/> applied, and the scenario.</summary>
 	private static (SiteFixture Site, string Scenario) Setup(string scenario, Action<string> change = null)
 	{
 		var site = new SiteFixture(true) { RedisDb = 4 };
 		site.WriteConnectionStrings(5432);
-		File.WriteAllText(Path.Combine(site.WebRoot, "WorkspaceConsole", "Norlelia.Tools.WorkspaceConsole.dll.config"),
-			$"<configuration><norlelia><db><general connectionStringName=\"db\" currentSchemaName=\"public\" engineType=\"Norlelia.Core.PostgreSql.PostgreSqlEngine, Norlelia.Core.PostgreSql\" /></db></norlelia><connectionStrings><add name=\"db\" connectionString=\"{site.ConnectionString()}\" /></connectionStrings><runtime /></configuration>");
 		string package = Path.Combine(site.WorkDirectory, "InstallPackages", "8_1_0"), app = Path.Combine(site.Root, "app");
 		UpdaterProcess.Copy(site.WebRoot, app);
 		change?.Invoke(app);

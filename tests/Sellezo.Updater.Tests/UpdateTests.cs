@@ -24,9 +24,6 @@ public sealed class UpdateTests : IDisposable
 		string app = UpdaterProcess.NewDirectory();
 		UpdaterProcess.Copy(_site.WebRoot, app);
 		File.WriteAllText(Path.Combine(app, "version.txt"), "8.1.0");
-		File.WriteAllText(Path.Combine(app, "WorkspaceConsole", "Norlelia.Tools.WorkspaceConsole.dll.config"),
-			File.ReadAllText(Path.Combine(app, "WorkspaceConsole", "Norlelia.Tools.WorkspaceConsole.dll.config"))
-				.Replace("<connectionStrings configSource=\"../ConnectionStrings.config\" />", "<connectionStrings><add name=\"db\" connectionString=\"\" /></connectionStrings>"));
 		ZipFile.CreateFromDirectory(app, Path.Combine(_package, "site.zip"));
 		Scenario("CREATE TABLE upd (id int)");
 		_hub.Put("updater.txt", "1.0");

@@ -41,7 +41,7 @@ public sealed class SiteFixture
 		string general = "<norlelia><db><general connectionStringName=\"db\" currentSchemaName=\"public\" engineType=\"Norlelia.Core.PostgreSql.PostgreSqlEngine, Norlelia.Core.PostgreSql, Version=8.0.0.0, Culture=neutral, PublicKeyToken=null\" /></db></norlelia>";
 		File.WriteAllText(Path.Combine(WebRoot, "Norlelia.WebHost.dll.config"), $"<configuration>{general}</configuration>");
 		File.WriteAllText(Path.Combine(WebRoot, "WorkspaceConsole", "Norlelia.Tools.WorkspaceConsole.dll.config"),
-			$"<configuration>{general}<connectionStrings configSource=\"../ConnectionStrings.config\" /><runtime /></configuration>");
+			$"<configuration>{general}<connectionStrings><add name=\"db\" connectionString=\"{ConnectionString()}\" /></connectionStrings><runtime /></configuration>");
 		WriteConnectionStrings(5432);
 		File.WriteAllText(Path.Combine(WebRoot, "appsettings.json"),
 			"{\"Kestrel\":{\"Endpoints\":{\"Http\":{\"Url\":\"http://127.0.0.1:" + Port + "\"}}}}");

@@ -6,11 +6,9 @@ namespace Sellezo.Updater.Tests;
 
 public sealed class PrerequisiteTests : IDisposable
 {
-	private readonly SiteFixture site = new(database: true) { RedisDb = 6 };
+	private readonly SiteFixture site = new(database: true, redisDb: 6);
 
-	public PrerequisiteTests() => site.WriteConnectionStrings(5432);
-
-	public void Dispose() => site.Psql($"DROP DATABASE \"{site.DatabaseName}\" WITH (FORCE)", "postgres");
+	public void Dispose() => site.DropDatabase();
 
 	private string Update(bool passes, string prerequisite)
 	{

@@ -7,11 +7,10 @@ namespace Sellezo.Updater.Tests;
 /// <summary>Issue 10: the CheckRollback marker row of an update, and rm-marker.</summary>
 public sealed class RollbackMarkerTests : IDisposable
 {
-	private readonly SiteFixture _site = new(database: true) { RedisDb = 7 };
+	private readonly SiteFixture _site = new(database: true, redisDb: 7);
 
 	public RollbackMarkerTests()
 	{
-		_site.WriteConnectionStrings(5432);
 		_site.WriteAppSettings("""{"features":{"CheckRollback":"true"},"AllowedStepTypes":["InvokePostgreSql"]}""");
 		string scenario = Path.Combine(_site.WorkDirectory, "InstallPackages", "8_1_0", "Scenario");
 		Directory.CreateDirectory(scenario);
@@ -21,7 +20,7 @@ public sealed class RollbackMarkerTests : IDisposable
 			"""{"Steps":[{"Type":"InvokePostgreSql","Params":{"FileName":"${UpdateScenarioDirectory}/seen.sql"}}]}""");
 	}
 
-	public void Dispose() => _site.Psql($"DROP DATABASE \"{_site.DatabaseName}\" WITH (FORCE)", "postgres");
+	public void Dispose() => _site.DropDatabase();
 
 	private string Markers() => _site.Psql("select count(*) from \"SysSettings\" where \"Code\" = 'CheckRollback'");
 

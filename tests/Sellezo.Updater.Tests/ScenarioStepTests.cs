@@ -12,8 +12,7 @@ public class ScenarioStepTests
 	/// the 8_1_0 package: the site's files with <paramref name="change"/> applied, and the scenario.</summary>
 	private static (SiteFixture Site, string Scenario) Setup(string scenario, Action<string> change = null)
 	{
-		var site = new SiteFixture(true) { RedisDb = 4 };
-		site.WriteConnectionStrings(5432);
+		var site = new SiteFixture(true, redisDb: 4);
 		string package = Path.Combine(site.WorkDirectory, "InstallPackages", "8_1_0"), app = Path.Combine(site.Root, "app");
 		UpdaterProcess.Copy(site.WebRoot, app);
 		change?.Invoke(app);
@@ -101,7 +100,7 @@ public class ScenarioStepTests
 		finally
 		{
 			File.WriteAllText(customConfig, shipped);
-			site.Psql($"DROP DATABASE \"{site.DatabaseName}\" WITH (FORCE)", "postgres");
+			site.DropDatabase();
 		}
 	}
 
@@ -124,7 +123,7 @@ public class ScenarioStepTests
 		}
 		finally
 		{
-			site.Psql($"DROP DATABASE \"{site.DatabaseName}\" WITH (FORCE)", "postgres");
+			site.DropDatabase();
 		}
 	}
 }

@@ -11,13 +11,12 @@ namespace Sellezo.Updater.Tests;
 /// <summary>The update job on a Kestrel/PostgreSQL/Redis site at 8.0.0 with one package 8_1_0.</summary>
 public sealed class UpdateTests : IDisposable
 {
-	private readonly SiteFixture _site = new(database: true) { RedisDb = 3 };
+	private readonly SiteFixture _site = new(database: true, redisDb: 3);
 	private readonly HubFixture _hub = new();
 	private readonly string _package;
 
 	public UpdateTests()
 	{
-		_site.WriteConnectionStrings(5432);
 		File.WriteAllText(Path.Combine(_site.WebRoot, "version.txt"), "8.0.0");
 		_package = Path.Combine(_site.WorkDirectory, "InstallPackages", "8_1_0");
 		Directory.CreateDirectory(Path.Combine(_package, "Scenario"));
@@ -183,6 +182,6 @@ public sealed class UpdateTests : IDisposable
 	public void Dispose()
 	{
 		_hub.Dispose();
-		_site.Psql($"DROP DATABASE \"{_site.DatabaseName}\" WITH (FORCE)", "postgres");
+		_site.DropDatabase();
 	}
 }

@@ -26,12 +26,13 @@ public sealed class SiteFixture
 
 	public int Port { get; } = FreePort();
 
-	public int RedisDb { get; set; } = 5;
+	public int RedisDb { get; }
 
 	public Dictionary<string, object> SellezoJson { get; } = new();
 
-	public SiteFixture(bool database = false)
+	public SiteFixture(bool database = false, int redisDb = 5)
 	{
+		RedisDb = redisDb;
 		Directory.CreateDirectory(WorkingDirectory);
 		Directory.CreateDirectory(WorkDirectory);
 		Directory.CreateDirectory(Path.Combine(WebRoot, "WorkspaceConsole"));
@@ -89,6 +90,8 @@ public sealed class SiteFixture
 			CREATE TABLE "SysPackage" ("Id" uuid PRIMARY KEY DEFAULT gen_random_uuid(), "Name" varchar(250), "Maintainer" varchar(250));
 			""");
 	}
+
+	public void DropDatabase() => Psql($"DROP DATABASE \"{DatabaseName}\" WITH (FORCE)", "postgres");
 
 	/// <summary>Runs SQL in the site database (or another one) through psql and returns its unaligned output.</summary>
 	public string Psql(string sql, string? database = null)

@@ -1,0 +1,1 @@
+SELECT [ProjectName], [ErrorsWarnings] FROM [SysCompilationHistory] WHERE [Result] = 0

@@ -1,0 +1,1 @@
+SELECT COUNT(*) FROM USER_TABLES WHERE TABLE_NAME = 'SysCompilationHistory'

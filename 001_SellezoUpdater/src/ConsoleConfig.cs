@@ -79,7 +79,7 @@ public sealed record ConsoleConfig
         // With optional set to true, a missing file is not an error and every setting keeps its
         // default.
         var builder = new ConfigurationBuilder()
-            .AddJsonFile(configPath, optional: true, reloadOnChange: true);
+            .AddJsonFile(configPath, optional: true, reloadOnChange: false);
 
         if (args != null && args.Length > 0)
         {

@@ -89,8 +89,13 @@ namespace Sellezo.Updater
 			}
 			catch (Exception exception)
 			{
+				Environment.ExitCode = 1;
 				ExtendedConsole.WriteLineError(exception.InnerException?.Message ?? exception.Message);
 				if (!args.Contains("-s")) Console.ReadLine();
+			}
+			finally
+			{
+				_core.Dispose();
 			}
 		}
 	}

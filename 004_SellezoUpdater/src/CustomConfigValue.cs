@@ -95,20 +95,21 @@ namespace Sellezo.Updater
 				string attrValue = match.Groups[4].Value;
 				string attrToNodeName = match.Groups[5].Value; // node/@elementAttribute
 				// The matched texts are concatenated, so currentXPath is the path prefix so far,
-				// and it is evaluated against doc.Root.
+				// and it is evaluated against the document, as GetXObject evaluates XPath.
 				string currentXPath = sb.Append(scheme).ToString();
-				XNode findNode = doc.Root.XPathSelectElement(currentXPath);
+				XNode findNode = doc.XPathSelectElement(currentXPath);
 				if (findNode == null) {
 					// For an attribute step, an empty attribute is set on the current element
 					// first, so the following evaluation can find it.
 					if (!string.IsNullOrEmpty(attrToNodeName)) {
 						((XElement)currentNode)?.SetAttributeValue(attrToNodeName, "");
 						if (string.Equals(Kind, "XAttribute", StringComparison.OrdinalIgnoreCase)) {
-							var attr = ((IEnumerable)doc.Root.XPathEvaluate(currentXPath)).Cast<XAttribute>()
+							var attr = ((IEnumerable)doc.XPathEvaluate(currentXPath)).Cast<XAttribute>()
 								.FirstOrDefault();
 							findNode = attr?.Parent;
 						} else if (string.Equals(Kind, "XElement", StringComparison.OrdinalIgnoreCase)) {
-							findNode = (XNode)doc.Root.XPathEvaluate(currentXPath);
+							findNode = ((IEnumerable)doc.XPathEvaluate(currentXPath)).Cast<XAttribute>()
+								.FirstOrDefault()?.Parent;
 						} else {
 							throw new NotSupportedException(Kind);
 						}
@@ -134,7 +135,7 @@ namespace Sellezo.Updater
 				match = match.NextMatch();
 			}
 			// Final check: the full XPath is evaluated again once the structure has been built.
-			if (doc.Root.XPathEvaluate(xpath) == null) {
+			if (doc.XPathEvaluate(xpath) == null) {
 				throw new FormatException("The given xPath cannot be created " + xpath);
 			}
 		}

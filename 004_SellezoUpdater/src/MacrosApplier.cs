@@ -82,10 +82,10 @@ namespace Sellezo.Updater
 		/// </summary>
 		public static string ApplyToJson(string text, IDictionary<string, string> macros) {
 			ArgumentNullException.ThrowIfNull(macros);
-			// Template backslashes are doubled before the values go in, so each one stays a
-			// literal backslash and the escapes in the values are not doubled a second time. For
-			// example, C:\site goes in as C:\\site and parses back to C:\site.
-			string result = text?.Replace("\\", "\\\\");
+			// The template is JSON already, so its own escapes such as \" or \\ stay as they are;
+			// only the values are escaped. For example, C:\site goes in as C:\\site and parses back
+			// to C:\site.
+			string result = text;
 			foreach (var macrosKey in macros) {
 				result = result?.Replace(macrosKey.Key, EscapeJsonString(macrosKey.Value));
 			}

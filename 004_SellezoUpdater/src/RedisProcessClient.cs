@@ -30,7 +30,8 @@ public class RedisProcessClient : IRedisClient
 	static IProcessUtility ProcessUtility =>
 		_processUtility ?? (_processUtility = new ProcessUtility());
 
-	private static ProcessResult ExecuteCommand(string command, string arguments, IProcessUtility processUtility)
+	private static ProcessResult ExecuteCommand(string command, string arguments, IProcessUtility processUtility,
+		string password = null)
 	{
 		try
 		{
@@ -43,6 +44,11 @@ public class RedisProcessClient : IRedisClient
 				UseShellExecute = false,
 				CreateNoWindow = true
 			};
+			// redis-cli reads the password from REDISCLI_AUTH, so it stays out of the process list.
+			if (!string.IsNullOrEmpty(password))
+			{
+				processInfo.Environment["REDISCLI_AUTH"] = password;
+			}
 			return processUtility.StartProcess(processInfo);
 		}
 		catch (Exception ex)
@@ -63,7 +69,7 @@ public class RedisProcessClient : IRedisClient
 		// Success depends only on ProcessResult.Success; the text that redis-cli prints is not
 		// inspected.
 		string flushDbArgs = GetConnectionArguments() + " flushdb";
-		var flushDbResult = ExecuteCommand(ClientCommand, flushDbArgs, ProcessUtility);
+		var flushDbResult = ExecuteCommand(ClientCommand, flushDbArgs, ProcessUtility, _siteInfo.RedisConnection.Password);
 		if (flushDbResult.Success)
 		{
 			Logger.WriteLineInfo("Redis cache was cleared successfully.");
@@ -106,13 +112,13 @@ public class RedisProcessClient : IRedisClient
 	{
 		string pingArgs = GetConnectionArguments() + " ping";
 		// Returns redis-cli's raw standard output unchanged; it is not compared with PONG.
-		return ExecuteCommand(ClientCommand, pingArgs, ProcessUtility)?.StandardOutput;
+		return ExecuteCommand(ClientCommand, pingArgs, ProcessUtility, _siteInfo.RedisConnection.Password)?.StandardOutput;
 	}
 
 	public string Info()
 	{
 		string pingArgs = GetConnectionArguments() + " info";
-		return ExecuteCommand(ClientCommand, pingArgs, ProcessUtility)?.StandardOutput;
+		return ExecuteCommand(ClientCommand, pingArgs, ProcessUtility, _siteInfo.RedisConnection.Password)?.StandardOutput;
 	}
 
 	private string GetConnectionArguments()
@@ -120,14 +126,9 @@ public class RedisProcessClient : IRedisClient
 		//“Warning: Using a password with '-a' or '-u' option on the command line
 		//interface may not be safe.”
 		//https://unix.stackexchange.com/a/595265
+		// The password goes to ExecuteCommand, which hands it on through the environment.
 		RedisConnectionSettings redis = _siteInfo.RedisConnection;
 		string connectionArguments = $"-h {QuoteArgument(redis.Host)} -p {QuoteArgument(redis.Port)} -n {QuoteArgument(redis.Database)}";
-		// The password flag is added only when a password is set, so a server without a password
-		// gets no -a argument.
-		if (!string.IsNullOrEmpty(redis.Password))
-		{
-			connectionArguments += " --no-auth-warning -a " + QuoteArgument(redis.Password);
-		}
 
 		return connectionArguments;
 	}

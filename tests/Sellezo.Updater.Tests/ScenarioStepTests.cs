@@ -74,7 +74,7 @@ public class ScenarioStepTests
 		Directory.CreateDirectory(Path.Combine(scenario, "confbin"));
 		File.WriteAllText(Path.Combine(scenario, "confbin", "x.config"), "");
 		File.WriteAllText(Path.Combine(scenario, "confbin", "y.txt"), "");
-		File.WriteAllText(customConfig, """[{"Source":"${WebRootDirectory}/client.config","XPath":"/configuration/add[@key='Mode']/@value","Kind":"XAttribute"}]""");
+		File.WriteAllText(customConfig, """[{"Source":"${WebRootDirectory}/client.config","XPath":"/configuration/add[@key=\"Mode\"]/@value","Kind":"XAttribute"},{"Source":"${WebRootDirectory}/client.config","XPath":"configuration/extra/@value","Kind":"XAttribute","Value":"kept"}]""");
 		try
 		{
 			var (exitCode, output) = site.Run("update", "-s");
@@ -85,7 +85,7 @@ public class ScenarioStepTests
 			Assert.Equal(["x.config"], Directory.GetFiles(Path.Combine(web, "conf", "bin")).Select(Path.GetFileName));
 			Assert.False(File.Exists(Path.Combine(web, "old.tmp")));
 			Assert.Equal("client", File.ReadAllText(Path.Combine(web, "Certificates", "client.pem")));
-			Assert.Contains("value=\"custom\"", File.ReadAllText(Path.Combine(web, "client.config")));
+			Assert.Contains("<configuration>\n  <add key=\"Mode\" value=\"custom\" />\n  <extra value=\"kept\" />", File.ReadAllText(Path.Combine(web, "client.config")).ReplaceLineEndings("\n"));
 			Assert.Equal("replaced replaced", File.ReadAllText(Path.Combine(web, "macros", "a.txt")));
 			Assert.Equal("%X%", File.ReadAllText(Path.Combine(web, "macros", "b.log")));
 			Assert.Equal("<a>formatted</a>", File.ReadAllText(Path.Combine(web, "conf", "app.config")));

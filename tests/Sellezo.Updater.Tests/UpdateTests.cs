@@ -87,9 +87,14 @@ public sealed class UpdateTests : IDisposable
 	{
 		string config = Path.Combine(UpdaterProcess.BaseDirectory, "config", "microservicesConfig.json");
 		string shipped = File.ReadAllText(config);
-		File.WriteAllText(config, "[{\"Alias\":\"ML\",\"HelmPackageName\":\"ml\",\"SysSettingUrlCode\":\"MlUrl\"}]");
+		// A service that answers, one that is down, and one whose URL table has no rows.
+		File.WriteAllText(config, "[{\"Alias\":\"ML\",\"HelmPackageName\":\"ml\",\"SysSettingUrlCode\":\"MlUrl\"},{\"Alias\":\"Down\",\"SysSettingUrlCode\":\"DownUrl\"},{\"Alias\":\"Empty\",\"SysSettingUrlCode\":\"MLProblemType\"}]");
 		_hub.Put("info", "{\"version\":\"1.2.3\"}");
-		_site.Psql($"WITH s AS (INSERT INTO \"SysSettings\" (\"Code\") VALUES ('MlUrl') RETURNING \"Id\") INSERT INTO \"SysSettingsValue\" (\"SysSettingsId\", \"TextValue\") SELECT \"Id\", '{_hub.Url}/svc' FROM s");
+		foreach (var (code, url) in new[] { ("MlUrl", _hub.Url + "/svc"), ("DownUrl", "http://127.0.0.1:1/svc") })
+		{
+			_site.Psql($"WITH s AS (INSERT INTO \"SysSettings\" (\"Code\") VALUES ('{code}') RETURNING \"Id\") INSERT INTO \"SysSettingsValue\" (\"SysSettingsId\", \"TextValue\") SELECT \"Id\", '{url}' FROM s");
+		}
+		_site.Psql("CREATE TABLE \"MLProblemType\" (\"ServiceUrl\" text)");
 		Backup();
 		using var site = Process.Start(new ProcessStartInfo("dotnet", ["Norlelia.WebHost.dll"]) { WorkingDirectory = _site.WebRoot, RedirectStandardOutput = true })!;
 		try
@@ -103,7 +108,9 @@ public sealed class UpdateTests : IDisposable
 			Assert.True(SpinWait.SpinUntil(SiteAnswers, 20000));
 			Assert.Equal("8.0.0", File.ReadAllText(Path.Combine(_site.Root, "bak", "app", "version.txt")));
 			Assert.Single(Directory.GetFiles(Path.Combine(_site.Root, "bak", "db"), "*.backup"));
-			Assert.Contains("\"Version\": \"1.2.3\"", File.ReadAllText(Path.Combine(UpdaterProcess.BaseDirectory, "artifacts", "ServiceStatus.json")));
+			string states = File.ReadAllText(Path.Combine(UpdaterProcess.BaseDirectory, "artifacts", "ServiceStatus.json"));
+			Assert.Contains("\"Version\": \"1.2.3\"", states);
+			Assert.Contains("\"Version\": \"unknown\"", states);
 		}
 		finally
 		{

@@ -17,10 +17,12 @@ public class ProcessUtility : IProcessUtility
 		using (process)
 		{
 			process.Start();
-			// Read redirected output before WaitForExit so a full pipe buffer does not block the process.
+			// Read redirected output before WaitForExit so a full pipe buffer does not block the process;
+			// standard error is read alongside standard output, so neither pipe can fill while the other is read.
+			var standardErrorTask = processInfo.RedirectStandardError ? process.StandardError.ReadToEndAsync() : null;
 			string standardOutput = processInfo.RedirectStandardOutput ? process.StandardOutput.ReadToEnd().Trim() : string.Empty;
 			// Streams that are not redirected are reported as empty strings.
-			string standardError = processInfo.RedirectStandardError ? process.StandardError.ReadToEnd().Trim() : string.Empty;
+			string standardError = standardErrorTask != null ? standardErrorTask.Result.Trim() : string.Empty;
 			process.WaitForExit();
 			return new ProcessResult(process.ExitCode, standardOutput, standardError);
 		}

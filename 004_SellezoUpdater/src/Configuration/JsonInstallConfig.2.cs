@@ -12,7 +12,7 @@ namespace Sellezo.Updater.Configuration
 		public JsonInstallConfig(string path) : base(path)
 		{
 			var paramsFile = new ConfigurationBuilder()
-				.AddJsonFile(path, optional: true, reloadOnChange: true)
+				.AddJsonFile(Path.GetFullPath(path), optional: true, reloadOnChange: true)
 				.Build();
 
 			Params = paramsFile.GetChildren().ToDictionary(p => p.Key, p => p.Value);

@@ -1,7 +1,7 @@
 /*
  * Loads install settings from a JSON file, by default sellezo.json resolved against the current
  * directory, after the base constructor has checked that the file exists and has set FilePath.
- * Params is a snapshot taken once, so later reloads of the file do not change it.
+ * The file is read once into Params; later changes to it are not seen.
  */
 namespace Sellezo.Updater.Configuration
 {
@@ -18,7 +18,7 @@ namespace Sellezo.Updater.Configuration
 		{
 			var configurationBuilder = new ConfigurationBuilder();
 			IConfigurationRoot config = configurationBuilder
-				.AddJsonFile(FilePath, optional: true, reloadOnChange: true)
+				.AddJsonFile(FilePath, optional: true, reloadOnChange: false)
 				.Build();
 			LoadParams(config);
 		}

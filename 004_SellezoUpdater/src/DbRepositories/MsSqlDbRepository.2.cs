@@ -151,9 +151,10 @@ public class MsSqlDbRepository : BaseDbRepository
 	/// <returns>Result of execution</returns>
 	public override DbDataReader ExecuteReader(string connectionString, string script, int? timeOut = null)
 	{
+		SqlConnection conn = null;
 		try
 		{
-			var conn = new SqlConnection(connectionString);
+			conn = new SqlConnection(connectionString);
 			conn.Open();
 			SqlCommand cmd = conn.CreateCommand();
 			cmd.CommandText = script;
@@ -161,14 +162,16 @@ public class MsSqlDbRepository : BaseDbRepository
 			{
 				cmd.CommandTimeout = timeOut.Value;
 			}
-			return cmd.ExecuteReader();
+			return cmd.ExecuteReader(System.Data.CommandBehavior.CloseConnection);
 		}
 		catch (ConnectionFailureException ex) {
+			conn?.Dispose();
 			HandleConnectionFailureException(ex);
 			throw;
 		}
 		catch (Exception e)
 		{
+			conn?.Dispose();
 			throw new Exception(e.InnerException?.Message ?? e.Message);
 		}
 	}

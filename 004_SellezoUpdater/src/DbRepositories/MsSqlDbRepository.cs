@@ -7,6 +7,7 @@
  * errors are rethrown as plain Exception with the inner message, except connection failures, which
  * keep their type.
  */
+using Sellezo.Updater.Common;
 using Microsoft.Data.SqlClient;
 using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Smo;
@@ -199,9 +200,9 @@ public class MsSqlDbRepository : BaseDbRepository
 	{
 		string backupPath = GetBackupPath(backupParams);
 
-		// Restore database
+		// Restore database from the newest backup Backup wrote for it
 		string dbName = GetDbName(connectionString);
-		var backupName = GetBackupFileName(dbName);
+		var backupName = Path.GetFileName(new FileSystem().FindLatestFile(backupPath, dbName + "-*.bak"));
 
 		// REPLACE overwrites the existing database and RECOVERY brings it online; the result is
 		// reported the same way as in Backup.

@@ -189,9 +189,10 @@ public class OracleSqlDbRepository : BaseDbRepository
 	/// <returns>Result of execution</returns>
 	public override DbDataReader ExecuteReader(string connectionString, string script, int? timeOut = null)
 	{
+		OracleConnection conn = null;
 		try
 		{
-			var conn = new OracleConnection(connectionString);
+			conn = new OracleConnection(connectionString);
 			conn.Open();
 			OracleCommand cmd = conn.CreateCommand();
 			cmd.CommandText = script;
@@ -199,10 +200,11 @@ public class OracleSqlDbRepository : BaseDbRepository
 			{
 				cmd.CommandTimeout = timeOut.Value;
 			}
-			return cmd.ExecuteReader();
+			return cmd.ExecuteReader(System.Data.CommandBehavior.CloseConnection);
 		}
 		catch (Exception e)
 		{
+			conn?.Dispose();
 			throw new Exception(e.InnerException?.Message ?? e.Message);
 		}
 	}

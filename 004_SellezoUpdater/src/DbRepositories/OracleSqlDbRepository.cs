@@ -39,15 +39,18 @@ public class OracleSqlDbRepository : BaseDbRepository
 	private void LogInfoMessage(object sender, OracleInfoMessageEventArgs e) => Logger.WriteLineDebug(e.Message);
 
 	/// <summary>
-	/// The tool connects with the stored credentials as user/password@host:port/BPMBUILD and writes
-	/// a dump named from the user id and the current time. Success means exit code 0.
+	/// The tool connects with the stored credentials as user/password@host:port/BPMBUILD. Export
+	/// writes a dump named from the user id and the current time; import reads the newest such
+	/// dump in the backup folder. Success means exit code 0.
 	/// </summary>
-	private bool DataPump(string directoryAlias, string operation)
+	private bool DataPump(string directoryAlias, string operation, string backupPath)
 	{
 		// https://docs.oracle.com/en/database/oracle/oracle-database/23/sutil/datapump-export-utility.html#GUID-501A9908-BCC5-434C-8853-9A6096766B5E
 		var builder = new OracleConnectionStringBuilder(ConnectionString);
 		string dumpOptions = GetConnectionServerParam(builder);
-		string backupName = GetBackupFileName(builder.UserID);
+		string backupName = operation == "impdp"
+			? Path.GetFileName(new FileSystem().FindLatestFile(backupPath, builder.UserID + "-*.dmp"))
+			: GetBackupFileName(builder.UserID);
 
 		var psi = new ProcessStartInfo
 		{
@@ -72,7 +75,7 @@ public class OracleSqlDbRepository : BaseDbRepository
 		string defConnectionString = GetDefaultUserConnectionString(backupParams["UserName"], backupParams["Password"]);
 
 		return CreateOracleDirectory(backupPath, directoryAlias, defConnectionString) &&
-			   DataPump(directoryAlias, operation) &&
+			   DataPump(directoryAlias, operation, backupPath) &&
 			   DropOracleDirectory(directoryAlias, defConnectionString);
 	}
 
@@ -114,7 +117,7 @@ public class OracleSqlDbRepository : BaseDbRepository
 			.Select(m =>
 			{
 				string key = m.Value[..m.Value.IndexOf('=')].Trim(trim);
-				string value = m.Value[key.Length..^0].Trim(trim);
+				string value = m.Value[m.Value.IndexOf('=')..^0].Trim(trim);
 
 				return new KeyValuePair<string, string>(key, value);
 			})

@@ -134,9 +134,10 @@ namespace Sellezo.Updater.DbRepositories
 
 		public override DbDataReader ExecuteReader(string connectionString, string script, int? timeOut = null)
 		{
+			NpgsqlConnection connection = null;
 			try
 			{
-				var connection = new NpgsqlConnection(connectionString);
+				connection = new NpgsqlConnection(connectionString);
 				connection.Open();
 				NpgsqlCommand cmd = connection.CreateCommand();
 				cmd.CommandText = script;
@@ -144,10 +145,11 @@ namespace Sellezo.Updater.DbRepositories
 				{
 					cmd.CommandTimeout = timeOut.Value;
 				}
-				return cmd.ExecuteReader(CommandBehavior.Default);
+				return cmd.ExecuteReader(CommandBehavior.CloseConnection);
 			}
 			catch (Exception e)
 			{
+				connection?.Dispose();
 				throw new Exception(e.InnerException?.Message ?? e.Message);
 			}
 		}

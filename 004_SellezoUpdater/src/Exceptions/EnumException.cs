@@ -8,12 +8,9 @@ namespace Sellezo.Updater.Exceptions
 
 	public class EnumException<T> : NotSupportedException where T : struct
 	{
-		public EnumException(string value) : base()
+		public EnumException(string value) : base($"Not supported {typeof(T).Name}: '{value}'.\n" +
+			$"Please use only one of {ExtendedEnum.GetNames<T>()}")
 		{
-			string names = ExtendedEnum.GetNames<T>();
-
-			throw new NotSupportedException($"Not supported {typeof(T).Name}: '{value}'.\n" +
-				$"Please use only one of {names}");
 		}
 	}
 }

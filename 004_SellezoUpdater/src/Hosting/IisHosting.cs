@@ -344,9 +344,9 @@ namespace Sellezo.Updater.Hosting
                 // A nested application runs in its parent site: only its pool can be stopped,
                 // and the site root itself may be served by another pool or other applications.
                 StopNestedApplication();
-                // Cleanup errors throw here because the application's pool is stopped by this
-                // point.
-                CleanupTempDirectory(ignoreErrors: false);
+                // The site's other pools may still hold files in its temp folder, so a locked
+                // file is logged, not thrown.
+                CleanupTempDirectory(ignoreErrors: true);
                 return;
             }
             // If stopping the site throws, the pool is never touched and no cleanup runs.

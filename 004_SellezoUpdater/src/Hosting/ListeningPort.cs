@@ -45,7 +45,9 @@ namespace Sellezo.Updater.Hosting
 
 		public override int GetHashCode()
 		{
-			return HashCode.Combine(Proto, LocalAddress, LocalPort, State, ProcessId);
+			// Upper-cased, so entries that Equals takes as equal hash alike.
+			return HashCode.Combine(Proto?.ToUpperInvariant(), LocalAddress?.ToUpperInvariant(),
+				LocalPort?.ToUpperInvariant(), State?.ToUpperInvariant(), ProcessId?.ToUpperInvariant());
 		}
 	}
 }

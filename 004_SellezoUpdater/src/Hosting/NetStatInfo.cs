@@ -76,7 +76,7 @@ public static class NetStatInfo
 			);
 			var record = new NetStatInfoRecord {
 				Proto = match.Groups["Proto"].Value,
-				LocalAddress = localAddressGroups[1].Replace("::","0.0.0.0"),
+				LocalAddress = localAddressGroups[1] == "::" ? "0.0.0.0" : localAddressGroups[1],
 				LocalPort = localAddressGroups[2],
 				State = match.Groups["State"].Value,
 				ProcessId = match.Groups["ProcessId"].Value,

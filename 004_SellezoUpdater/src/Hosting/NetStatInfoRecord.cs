@@ -34,6 +34,7 @@ public class NetStatInfoRecord
 
 	public override int GetHashCode()
 	{
-		return HashCode.Combine(Proto, LocalAddress, LocalPort, State, ProcessId);
+		return HashCode.Combine(Proto?.ToUpperInvariant(), LocalAddress?.ToUpperInvariant(),
+			LocalPort?.ToUpperInvariant(), State?.ToUpperInvariant(), ProcessId?.ToUpperInvariant());
 	}
 }

@@ -66,7 +66,17 @@ namespace Sellezo.Updater.Microservices
 			Logger.WriteLineDebug("	GetSellezoServiceInfo: ServiceUrl " + serviceUrl);
 			var servicePingUrl = serviceUrl + "/info";
 
-			var response = await Client.GetAsync(servicePingUrl);
+			HttpResponseMessage response;
+			try
+			{
+				response = await Client.GetAsync(servicePingUrl);
+			}
+			catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
+			{
+				// A service that is down or does not answer is reported with an unknown version.
+				Logger.WriteLineDebug($"	GetSellezoServiceInfo: ServiceUrl {serviceUrl}. {e.Message}");
+				return null;
+			}
 
 			if (response == null || response.StatusCode != HttpStatusCode.OK)
 			{
@@ -85,7 +95,7 @@ namespace Sellezo.Updater.Microservices
 			var tableName = mlProblemTypeTable?.ToString().Replace("\"", "\"\"");
 			var serviceUrlFromDb = _repository.ExecuteScalarSql(
 				$"SELECT distinct \"ServiceUrl\" FROM \"{tableName}\"");
-			return serviceUrlFromDb.ToString();
+			return serviceUrlFromDb?.ToString();
 		}
 
 		private static List<MicroserviceInfo> GetServicesSettings()

@@ -39,7 +39,7 @@ namespace Sellezo.Updater.Prerequisites
 		{
 			var fileNameSql = Path.Combine(ScriptsDirectory, CheckCompilationFileName);
 			var sql = File.ReadAllText(fileNameSql);
-			var dataReader = DbRepository.ExecuteReader(sql);
+			using var dataReader = DbRepository.ExecuteReader(sql);
 			if (!dataReader.HasRows)
 			{
 				return true;

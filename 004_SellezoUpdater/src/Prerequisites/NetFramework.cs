@@ -32,7 +32,9 @@ namespace Sellezo.Updater.Prerequisites
 			this.ActualRelease = GetActualRelease();
 			this.ActualVersion = GetVersionFromRelease(ActualRelease);
 
-			this.ExpectedRelease = versions.FirstOrDefault(v => v.Value.Equals(base.ExpectedVersion)).Key ?? "0";
+			// The smallest release of the expected version, so every build of it passes.
+			this.ExpectedRelease = versions.Where(v => v.Value.Equals(base.ExpectedVersion)).Select(v => v.Key)
+				.OrderBy(int.Parse).FirstOrDefault() ?? "0";
 		}
 
 		private static string GetActualRelease()

@@ -66,7 +66,7 @@ namespace Sellezo.Updater.WorkspaceConsole
 			get
 			{
 				string[] engineType = DbConfigNode.Attributes["engineType"].Value.Split();
-				string engineTypeValue = engineType[0]?.Split('.')[2];
+				string engineTypeValue = engineType[0]?.Split('.')[^2];
 				return engineTypeValue;
 			}
 		}

@@ -39,7 +39,7 @@ public sealed class SiteFixture
 		UpdaterProcess.Copy(UpdaterProcess.OutputOf("stubs/Norlelia.WebHost"), WebRoot);
 		File.Copy(Path.Combine(UpdaterProcess.OutputOf("stubs/Norlelia.Common"), "Norlelia.Common.dll"), Path.Combine(WebRoot, "Norlelia.Common.dll"), true);
 		UpdaterProcess.Copy(UpdaterProcess.OutputOf("stubs/Norlelia.Tools.WorkspaceConsole"), Path.Combine(WebRoot, "WorkspaceConsole"));
-		string general = "<norlelia><db><general connectionStringName=\"db\" currentSchemaName=\"public\" engineType=\"Norlelia.Core.PostgreSql.PostgreSqlEngine, Norlelia.Core.PostgreSql, Version=8.0.0.0, Culture=neutral, PublicKeyToken=null\" /></db></norlelia>";
+		string general = "<norlelia><db><general connectionStringName=\"db\" currentSchemaName=\"public\" engineType=\"Norlelia.Core.DB.PostgreSql.PostgreSqlDBEngine, Norlelia.Core.DB, Version=8.0.0.0, Culture=neutral, PublicKeyToken=null\" /></db></norlelia>";
 		File.WriteAllText(Path.Combine(WebRoot, "Norlelia.WebHost.dll.config"), $"<configuration>{general}</configuration>");
 		File.WriteAllText(Path.Combine(WebRoot, "WorkspaceConsole", "Norlelia.Tools.WorkspaceConsole.dll.config"),
 			$"<configuration>{general}<connectionStrings><add name=\"db\" connectionString=\"{ConnectionString()}\" /></connectionStrings><runtime /></configuration>");

@@ -72,9 +72,9 @@ public class IisValidator : IInstallPackageValidator
 
         var dir = new DirectoryInfo(path);
         var dSecurity = dir.GetAccessControl();
-        // This constructor sets no inheritance flags, so the rule covers each folder itself but is
-        // not inherited by the files or subfolders inside it.
-        var dRule = new FileSystemAccessRule(userName, rights, type);
+        // The rule is inherited by the files and subfolders inside each folder.
+        var dRule = new FileSystemAccessRule(userName, rights,
+            InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, type);
         dSecurity.AddAccessRule(dRule);
         dir.SetAccessControl(dSecurity);
     }

@@ -38,7 +38,7 @@ public class IisValidator : IInstallPackageValidator
 	
 	/// <summary>
 	/// The new rule is added to the folder's existing ACL and written back, so rules already
-	/// present are kept.
+	/// present are kept; the files and subfolders inside inherit it.
 	/// </summary>
 	private static void AddAccessRule(string path, string userName, FileSystemRights rights, AccessControlType type)
 	{
@@ -50,7 +50,8 @@ public class IisValidator : IInstallPackageValidator
 		var dirInfo = new DirectoryInfo(path);
 
 		var dirAcl = dirInfo.GetAccessControl();
-		var accessRule = new FileSystemAccessRule(userName, rights, type);
+		var accessRule = new FileSystemAccessRule(userName, rights,
+			InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, type);
 
 		dirAcl.AddAccessRule(accessRule);
 		dirInfo.SetAccessControl(dirAcl);

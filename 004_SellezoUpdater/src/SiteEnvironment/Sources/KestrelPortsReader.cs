@@ -391,7 +391,7 @@ public sealed partial class KestrelPortsReader
     /// value that contains the spaces of a Windows path.
     /// </summary>
     private static string GetUnitPath(string value) =>
-        value.Trim().Trim('"', '\'').TrimStart('-').TrimEnd('/');
+        value.Trim().TrimStart('-').Trim('"', '\'').TrimEnd('/');
 
     /// <summary>
     /// A unit that runs the host of the site of <paramref name="root"/>:

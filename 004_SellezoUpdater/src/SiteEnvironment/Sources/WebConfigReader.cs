@@ -85,8 +85,8 @@ public static class WebConfigReader
 	}
 
 	/// <summary>
-	/// engineType is a .NET type name (e.g. "Norlelia.Core.MsSql.MsSqlEngine,
-	/// Norlelia.Core.MsSql, Version=...", gives "MsSql"); the engine name is the third element of its dot-separated
+	/// engineType is a .NET type name (e.g. "Norlelia.Core.DB.MSSqlServer.MSSqlDBEngine,
+	/// Norlelia.Core.DB, Version=..."); the engine name is the element before the class name in its dot-separated
 	/// type name.
 	///
 	/// <para>Only the type name is read: the assembly part after the first comma is split off first.</para>
@@ -97,11 +97,11 @@ public static class WebConfigReader
 		string engineTypeAttribute = settings.GetAttribute("engineType");
 		// An absent attribute gives "", which splits into a single part, so it falls to the
 		// missing branch below; so does any name with fewer than three dot-separated parts or a
-		// blank third part.
+		// blank part before the class name.
 		string[] engineTypeNameParts = engineTypeAttribute.Split(',')[0].Split('.');
-		if (engineTypeNameParts.Length >= 3 && !string.IsNullOrWhiteSpace(engineTypeNameParts[2]))
+		if (engineTypeNameParts.Length >= 3 && !string.IsNullOrWhiteSpace(engineTypeNameParts[^2]))
 		{
-			return SourceValue.Found(engineTypeNameParts[2].Trim(), locator);
+			return SourceValue.Found(engineTypeNameParts[^2].Trim(), locator);
 		}
 
 		return SourceValue.Missing(locator,

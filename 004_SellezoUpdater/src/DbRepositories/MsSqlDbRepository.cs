@@ -202,12 +202,13 @@ public class MsSqlDbRepository : BaseDbRepository
 
 		// Restore database from the newest backup Backup wrote for it
 		string dbName = GetDbName(connectionString);
-		var backupName = Path.GetFileName(new FileSystem().FindLatestFile(backupPath, dbName + "-*.bak"));
+		// The full path of that file, or null when there is none, which the server then rejects.
+		var backupFile = new FileSystem().FindLatestFile(backupPath, dbName + "-*.bak");
 
 		// REPLACE overwrites the existing database and RECOVERY brings it online; the result is
 		// reported the same way as in Backup.
 		string backupCommand = $"RESTORE DATABASE [{dbName.Replace("]", "]]")}] FROM DISK = " +
-							   $"'{Path.Combine(backupPath, backupName).Replace("'", "''")}' " +
+							   $"'{backupFile?.Replace("'", "''")}' " +
 							   "WITH REPLACE, RECOVERY";
 
 		string query = $@"BEGIN TRY

@@ -66,7 +66,7 @@ public static class UpdaterProcess
 	private static string Install()
 	{
 		string target = NewDirectory();
-		Copy(OutputOf("001_SellezoUpdater"), target);
+		Copy(OutputOf("Sellezo.Updater"), target);
 		return target;
 	}
 

@@ -1,8 +1,0 @@
-namespace Sellezo.Updater.Hosting;
-
-public interface IHosting
-{
-	void Start();
-
-	void Stop();
-}

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Sellezo.Updater.Tests;
 
-/// <summary>Issue 10: the CheckRollback marker row of an update, and rm-marker.</summary>
+/// <summary>The CheckRollback marker row of an update, and rm-marker.</summary>
 public sealed class RollbackMarkerTests : IDisposable
 {
 	private readonly SiteFixture _site = new(database: true, redisDb: 7);

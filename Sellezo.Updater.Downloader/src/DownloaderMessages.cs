@@ -100,8 +100,8 @@ public static class DownloaderMessages
     public static string ScenarioExistence(string url, bool exists) =>
         $"Check for existence of '{url}' -> '{FormatBool(exists)}'";
 
-    public static string ScenarioResolved(string candidate, string versionFrom, string versionTo) =>
-        $"Resolved scenario '{candidate}' for update '{versionFrom}' -> '{versionTo}'";
+    public static string ScenarioResolved(string scenarioToken, string versionFrom, string versionTo) =>
+        $"Resolved scenario '{scenarioToken}' for update '{versionFrom}' -> '{versionTo}'";
 
     /// <summary>
     /// The known versions are joined with ", ": { "1.2", "1.3" } gives "1.2, 1.3". An empty

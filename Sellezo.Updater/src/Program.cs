@@ -109,7 +109,7 @@ public static class Program
                 // 0, while an unknown verb sets it to 1.
                 if (notParsed.Errors.Any(error => !InfoRequestErrors.Contains(error.Tag)))
                 {
-                    Environment.ExitCode = 1;
+                    Environment.ExitCode = ExecutionResult.FailureExitCode;
                 }
                 break;
         }

@@ -89,7 +89,7 @@ public sealed class UpdateTerminationInterceptor : IDisposable
 
         // A zero exit code or an update that never started means nothing needs rolling back, so no
         // warning is shown.
-        if (Environment.ExitCode == 0 || !UpdateStarted)
+        if (Environment.ExitCode == ExecutionResult.SuccessExitCode || !UpdateStarted)
         {
             return;
         }
@@ -108,7 +108,7 @@ public sealed class UpdateTerminationInterceptor : IDisposable
         // Calling Cancel on a source that is already cancelled has no further effect.
         _cts.Cancel();
 
-        if (Environment.ExitCode == 0 || !UpdateStarted)
+        if (Environment.ExitCode == ExecutionResult.SuccessExitCode || !UpdateStarted)
         {
             return;
         }

@@ -83,7 +83,7 @@ public static class Program
     /// </summary>
     private static void RunInCliMode(string[] args)
     {
-        ExecuteCommand(UpdaterConfig.SetConsoleParser(), args);
+        ExecuteCommand(UpdaterConfig.CreateConsoleParser(), args);
     }
 
     /// <summary>

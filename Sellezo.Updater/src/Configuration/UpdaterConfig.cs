@@ -98,5 +98,5 @@ public static class UpdaterConfig
     /// <summary>
     /// Builds the verb parser; it writes no help itself, so the caller prints it without a header.
     /// </summary>
-    public static Parser SetConsoleParser() => new(settings => settings.HelpWriter = null);
+    public static Parser CreateConsoleParser() => new(settings => settings.HelpWriter = null);
 }

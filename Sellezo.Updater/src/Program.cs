@@ -83,7 +83,7 @@ public static class Program
     /// </summary>
     private static void RunInCliMode(string[] args)
     {
-        ExecuteCommand(UpdaterConfig.SetConsoleParser(), args);
+        ExecuteCommand(UpdaterConfig.CreateConsoleParser(), args);
     }
 
     /// <summary>
@@ -109,7 +109,7 @@ public static class Program
                 // 0, while an unknown verb sets it to 1.
                 if (notParsed.Errors.Any(error => !InfoRequestErrors.Contains(error.Tag)))
                 {
-                    Environment.ExitCode = 1;
+                    Environment.ExitCode = ExecutionResult.FailureExitCode;
                 }
                 break;
         }

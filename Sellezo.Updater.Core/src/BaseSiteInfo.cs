@@ -341,8 +341,7 @@ namespace Sellezo.Updater
 			if (_siteVersion != null)
 				return _siteVersion;
 
-			Version version = AssemblyName.GetAssemblyName(GetVersionFilePath())?.Version;
-			return version;
+			return AssemblyName.GetAssemblyName(GetVersionFilePath())?.Version;
 		}
 
 		/// <summary>

@@ -128,9 +128,7 @@ public class RedisProcessClient : IRedisClient
 		//https://unix.stackexchange.com/a/595265
 		// The password goes to ExecuteCommand, which hands it on through the environment.
 		RedisConnectionSettings redis = _siteInfo.RedisConnection;
-		string connectionArguments = $"-h {QuoteArgument(redis.Host)} -p {QuoteArgument(redis.Port)} -n {QuoteArgument(redis.Database)}";
-
-		return connectionArguments;
+		return $"-h {QuoteArgument(redis.Host)} -p {QuoteArgument(redis.Port)} -n {QuoteArgument(redis.Database)}";
 	}
 
 	/// <summary>

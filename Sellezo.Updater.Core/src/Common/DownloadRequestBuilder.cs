@@ -29,7 +29,7 @@ public static class DownloadRequestBuilder
 		ArgumentNullException.ThrowIfNull(installConfig);
 		ArgumentNullException.ThrowIfNull(environment);
 
-		var request = new DownloadRequest
+		return new DownloadRequest
 		{
 			WorkDirectory = environment.WorkDirectory,
 			Product = installConfig[SellezoFeature.Product],
@@ -48,6 +48,5 @@ public static class DownloadRequestBuilder
 			ExtendProduct = extendProduct,
 			VersionsUrl = installConfig[SellezoFeature.VersionsUrl]
 		};
-		return request;
 	}
 }

@@ -160,9 +160,7 @@ public class OracleSqlDbRepository : BaseDbRepository
 
 		// The value is converted to string, so callers get a string or null rather than a provider
 		// type.
-		var res = command.ExecuteScalar()?.ToString();
-
-		return res;
+		return command.ExecuteScalar()?.ToString();
 	}
 
 	public override bool ExecuteSql(string connectionString, string script, int? timeOut = null)

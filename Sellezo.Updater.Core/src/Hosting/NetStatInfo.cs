@@ -20,12 +20,11 @@ public static class NetStatInfo
 	/// <exception cref="PlatformNotSupportedException"></exception>
 	static string GetArguments()
 	{
-		var arguments = PlatformID switch {
+		return PlatformID switch {
 			PlatformID.Win32NT => "-ano -p TCP",
 			PlatformID.Unix => "-tlpn",
 			_ => throw new PlatformNotSupportedException()
 		};
-		return arguments;
 	}
 
 	/// <summary>
@@ -45,12 +44,11 @@ public static class NetStatInfo
 	/// <exception cref="PlatformNotSupportedException"></exception>
 	static string GetPattern()
 	{
-		var pattern = PlatformID switch {
+		return PlatformID switch {
 			PlatformID.Win32NT => @"^\s+(?<Proto>\S+)\s+(?<LocalAddress>[0-9.:]+)\s+(?<ForeignAddress>[0-9.:]+)\s+(?<State>[a-zA-Z]{0,})?\s+(?<ProcessId>[0-9]+)",
 			PlatformID.Unix => @"^\s*(?<Proto>\S+)\s+(?<Recv>[0-9]+)\s+(?<Send>[0-9]+)\s+(?<LocalAddress>\S+)\s+(?<ForeignAddress>\S+)\s+(?<State>[a-zA-Z]{0,})?\s+(?<ProcessId>[\S ]+)",
 			_ => throw new PlatformNotSupportedException()
 		};
-		return pattern;
 	}
 
 	static void CheckExitCode(int exitCode)
@@ -70,20 +68,18 @@ public static class NetStatInfo
 	{
 
 		string pattern = GetPattern();
-		var res = Regex.Matches(content, pattern, RegexOptions.Multiline).Select(match => {
+		return Regex.Matches(content, pattern, RegexOptions.Multiline).Select(match => {
 			var localAddressGroups = Regex.Split(
 				match.Groups["LocalAddress"].Value, @"([0-9:.]+):([0-9]+)"
 			);
-			var record = new NetStatInfoRecord {
+			return new NetStatInfoRecord {
 				Proto = match.Groups["Proto"].Value,
 				LocalAddress = localAddressGroups[1] == "::" ? "0.0.0.0" : localAddressGroups[1],
 				LocalPort = localAddressGroups[2],
 				State = match.Groups["State"].Value,
 				ProcessId = match.Groups["ProcessId"].Value,
 			};
-			return record;
 		});
-		return res;
 	}
 
 	/// <summary>
@@ -107,8 +103,6 @@ public static class NetStatInfo
 
 		CheckExitCode(processResult.ExitCode);
 		var content = GetContent(processResult);
-		var recordList = GetRecordList(content);
-
-		return recordList;
+		return GetRecordList(content);
 	}
 }

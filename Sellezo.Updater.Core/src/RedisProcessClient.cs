@@ -117,8 +117,8 @@ public class RedisProcessClient : IRedisClient
 
 	public string Info()
 	{
-		string pingArgs = GetConnectionArguments() + " info";
-		return ExecuteCommand(ClientCommand, pingArgs, ProcessUtility, _siteInfo.RedisConnection.Password)?.StandardOutput;
+		string infoArgs = GetConnectionArguments() + " info";
+		return ExecuteCommand(ClientCommand, infoArgs, ProcessUtility, _siteInfo.RedisConnection.Password)?.StandardOutput;
 	}
 
 	private string GetConnectionArguments()

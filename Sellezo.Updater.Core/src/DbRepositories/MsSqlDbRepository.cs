@@ -207,12 +207,12 @@ public class MsSqlDbRepository : BaseDbRepository
 
 		// REPLACE overwrites the existing database and RECOVERY brings it online; the result is
 		// reported the same way as in Backup.
-		string backupCommand = $"RESTORE DATABASE [{dbName.Replace("]", "]]")}] FROM DISK = " +
-							   $"'{backupFile?.Replace("'", "''")}' " +
-							   "WITH REPLACE, RECOVERY";
+		string restoreCommand = $"RESTORE DATABASE [{dbName.Replace("]", "]]")}] FROM DISK = " +
+							    $"'{backupFile?.Replace("'", "''")}' " +
+							    "WITH REPLACE, RECOVERY";
 
 		string query = $@"BEGIN TRY
-							{backupCommand}
+							{restoreCommand}
 							SELECT 'True';
 						END TRY
 						BEGIN CATCH

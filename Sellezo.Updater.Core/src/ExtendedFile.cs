@@ -54,8 +54,8 @@ namespace Sellezo.Updater {
 		}
 
 		public static void RecursiveDelete(string directory, string mask="*", bool ignoreError=false, bool keepRoot=false) {
-			var directories = new DirectoryInfo(directory);
-			RecursiveDeleteInternal(directories, mask, ignoreError, keepRoot);
+			var directoryInfo = new DirectoryInfo(directory);
+			RecursiveDeleteInternal(directoryInfo, mask, ignoreError, keepRoot);
 		}
 
 		public static void EnsureDirectoryExists(this string path) {

@@ -68,14 +68,14 @@ public sealed class UpdaterCore : IUpdaterCore, IDisposable
 	}
 
 	/// <summary>
-	/// Captures every slot in <paramref name="o"/> into the corresponding
+	/// Captures every slot in <paramref name="options"/> into the corresponding
 	/// static customization point.
 	/// </summary>
-	private static void WireSlots(UpdaterCoreOptions o)
+	private static void WireSlots(UpdaterCoreOptions options)
 	{
 		// Logger and provider are read once, so every type receives the same two instances.
-		var logger = o.Logger;
-		var feature = o.FeatureProvider;
+		var logger = options.Logger;
+		var feature = options.FeatureProvider;
 
 		RedisClient.Logger = logger;
 		RedisProcessClient.Logger = logger;
@@ -86,21 +86,21 @@ public sealed class UpdaterCore : IUpdaterCore, IDisposable
 		MicroservicesStatesCollector.FeatureProvider = feature;
 		MicroservicesStatesCollector.Logger = logger;
 		// Values assigned directly, like this one, are copied now. The lambdas further down, such
-		// as GetArtifactsDirectory, read o.Paths on every call and so follow later changes to the
+		// as GetArtifactsDirectory, read options.Paths on every call and so follow later changes to the
 		// options object.
-		MicroservicesStatesCollector.ArtifactsDirectory = o.Paths.ArtifactsDirectory;
-		MicroservicesStatesCollector.ConfigurationDirectory = o.Paths.ConfigurationDirectory;
+		MicroservicesStatesCollector.ArtifactsDirectory = options.Paths.ArtifactsDirectory;
+		MicroservicesStatesCollector.ConfigurationDirectory = options.Paths.ConfigurationDirectory;
 		BaseDbRepository.Logger = logger;
 		BasePrerequisite.Logger = logger;
 		BasePrerequisite.FeatureProvider = feature;
-		BasePrerequisite.ConfigurationDirectory = o.Paths.ConfigurationDirectory;
-		BasePrerequisite.ArtifactsDirectory = o.Paths.ArtifactsDirectory;
+		BasePrerequisite.ConfigurationDirectory = options.Paths.ConfigurationDirectory;
+		BasePrerequisite.ArtifactsDirectory = options.Paths.ArtifactsDirectory;
 		BaseWorkspaceConsole.Logger = logger;
 		BaseWorkspaceConsole.FeatureProvider = feature;
 		BaseSiteInfo.Logger = logger;
 		CustomConfigValue.Logger = logger;
 		CustomConfigValues.Logger = logger;
-		CustomConfigValues.ConfigurationDirectory = o.Paths.ConfigurationDirectory;
+		CustomConfigValues.ConfigurationDirectory = options.Paths.ConfigurationDirectory;
 		BackupManager.Logger = logger;
 		BackupManager.GetFeature = feature.GetFeature;
 		// Any HostingType other than IIS or Kestrel makes the factory below throw
@@ -115,9 +115,9 @@ public sealed class UpdaterCore : IUpdaterCore, IDisposable
 			_ => throw new PlatformNotSupportedException($"Not supported hostingType: '{siteInfo.HostingType}'")
 		};
 		// Both hosting types receive the same GetManageHosting from the options.
-		KestrelHosting.ManageHosting = o.GetManageHosting;
-		IisHosting.ManageHostingProvider = o.GetManageHosting;
-		IisHosting.GetStopAppPoolTries = o.GetStopAppPoolTries;
+		KestrelHosting.ManageHosting = options.GetManageHosting;
+		IisHosting.ManageHostingProvider = options.GetManageHosting;
+		IisHosting.GetStopAppPoolTries = options.GetStopAppPoolTries;
 		IisValidator.Logger = logger;
 		ArchiveValidator.Logger = logger;
 		VersionValidator.Logger = logger;
@@ -126,8 +126,8 @@ public sealed class UpdaterCore : IUpdaterCore, IDisposable
 		WorkspaceConsoleValidator.Logger = logger;
 		ProductValidator.Logger = logger;
 		ProductValidator.FeatureProvider = feature;
-		ProductValidator.ConfigurationDirectory = o.Paths.ConfigurationDirectory;
-		ProductValidator.GetProductCheckFileName = o.GetProductCheckFileName;
+		ProductValidator.ConfigurationDirectory = options.Paths.ConfigurationDirectory;
+		ProductValidator.GetProductCheckFileName = options.GetProductCheckFileName;
 		InstallPackage.Logger = logger;
 		InstallPackage.FeatureProvider = feature;
 		// Each call builds a new list in a fixed order and appends IisValidator last, only for IIS
@@ -155,19 +155,19 @@ public sealed class UpdaterCore : IUpdaterCore, IDisposable
 		LogCollector.Logger = logger;
 		UpdaterVersion.Logger = logger;
 		UpdaterVersion.FeatureProvider = feature;
-		UpdaterVersion.GetLocalVersion = () => o.CurrentUpdaterVersion;
-		UpdaterVersion.GetRemoteVersionUrl = o.GetRemoteVersionUrl;
+		UpdaterVersion.GetLocalVersion = () => options.CurrentUpdaterVersion;
+		UpdaterVersion.GetRemoteVersionUrl = options.GetRemoteVersionUrl;
 		SoftwareCheck.Logger = logger;
 		SoftwareCheck.FeatureProvider = feature;
-		SoftwareCheck.GetConfiguredPrerequisites = o.GetConfiguredPrerequisites;
-		VisualCpp.GetRemoteVersionUrl = o.GetVcRedistVersionUrl;
+		SoftwareCheck.GetConfiguredPrerequisites = options.GetConfiguredPrerequisites;
+		VisualCpp.GetRemoteVersionUrl = options.GetVcRedistVersionUrl;
 		PowerShellExecutor.Logger = logger;
 		ScenarioStep.Logger = logger;
 		ScenarioStep.FeatureProvider = feature;
 		// Clearing first stops assemblies from piling up when the constructor runs again. Null
 		// entries in the options are skipped.
 		ScenarioStep.AdditionalSearchAssemblies.Clear();
-		foreach (var asm in o.AdditionalScenarioStepAssemblies)
+		foreach (var asm in options.AdditionalScenarioStepAssemblies)
 		{
 			if (asm is not null)
 			{
@@ -175,17 +175,17 @@ public sealed class UpdaterCore : IUpdaterCore, IDisposable
 			}
 		}
 		UpdateScenario.Logger = logger;
-		UpdateScenario.GetAllowedStepTypes = o.GetAllowedStepTypes;
+		UpdateScenario.GetAllowedStepTypes = options.GetAllowedStepTypes;
 		UpdateOrchestrator.Logger = logger;
 		UpdateOrchestrator.FeatureProvider = feature;
-		UpdateOrchestrator.GetUpdaterVersion = () => o.CurrentUpdaterVersion;
-		UpdateOrchestrator.GetArtifactsDirectory = () => o.Paths.ArtifactsDirectory;
-		UpdateOrchestrator.GetConsoleHelpDirectory = () => o.Paths.ConsoleHelpDirectory;
-		UpdateOrchestrator.ShowFeatures = o.ShowFeatures;
-		UpdateOrchestrator.BuildHostLogCollector = o.BuildHostLogCollector;
+		UpdateOrchestrator.GetUpdaterVersion = () => options.CurrentUpdaterVersion;
+		UpdateOrchestrator.GetArtifactsDirectory = () => options.Paths.ArtifactsDirectory;
+		UpdateOrchestrator.GetConsoleHelpDirectory = () => options.Paths.ConsoleHelpDirectory;
+		UpdateOrchestrator.ShowFeatures = options.ShowFeatures;
+		UpdateOrchestrator.BuildHostLogCollector = options.BuildHostLogCollector;
 		UpdatePackageDownloader.Logger = logger;
-		UpdatePackageDownloader.GetSettings = o.GetDownloaderSettings;
-		KnownProducts.ConfigurationDirectory = o.Paths.ConfigurationDirectory;
-		SiteEnvironmentResolver.GetManageHosting = o.GetManageHosting;
+		UpdatePackageDownloader.GetSettings = options.GetDownloaderSettings;
+		KnownProducts.ConfigurationDirectory = options.Paths.ConfigurationDirectory;
+		SiteEnvironmentResolver.GetManageHosting = options.GetManageHosting;
 	}
 }

@@ -128,9 +128,9 @@ namespace Sellezo.Updater.Common
 				return true;
 			}
 
-			InstallPackagesState initialAvailability = CheckInstallPackagesAvailability(installConfig, environment, siteInfo);
+			InstallPackagesState availability = CheckInstallPackagesAvailability(installConfig, environment, siteInfo);
 			// Both Missing and Outdated fall through to the download.
-			if (initialAvailability == InstallPackagesState.Available)
+			if (availability == InstallPackagesState.Available)
 			{
 				return true;
 			}
@@ -148,8 +148,8 @@ namespace Sellezo.Updater.Common
 			}
 
 			// Availability is rechecked with the same delegate after the download.
-			initialAvailability = CheckInstallPackagesAvailability(installConfig, environment, siteInfo);
-			if (initialAvailability == InstallPackagesState.Available)
+			availability = CheckInstallPackagesAvailability(installConfig, environment, siteInfo);
+			if (availability == InstallPackagesState.Available)
 			{
 				Logger.WriteLineInfo("Automatic download finished; all required update packages and scenarios are now available.\n");
 				return true;
@@ -157,7 +157,7 @@ namespace Sellezo.Updater.Common
 
 			// Outdated gets its own message, which points at the package folder and the Version
 			// key; any other state reaching this point is Missing.
-			if (initialAvailability == InstallPackagesState.Outdated)
+			if (availability == InstallPackagesState.Outdated)
 			{
 				throw new InstallPackagesNotAvailableException(BuildOutdatedDetails(environment));
 			}

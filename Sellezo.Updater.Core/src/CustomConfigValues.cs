@@ -65,11 +65,11 @@ namespace Sellezo.Updater
 		public void Backup()
 		{
 			Logger.WriteLineDebug("Backuping client config values:");
-			var configManager = GetCustomConfigTargets();
-			foreach (var keySetting in configManager) {
+			var targets = GetCustomConfigTargets();
+			foreach (var keySetting in targets) {
 				keySetting.Read();
 			}
-			var content = JsonSerializer.Serialize(configManager);
+			var content = JsonSerializer.Serialize(targets);
 			// Any earlier backup for the same site is overwritten.
 			File.WriteAllText(TempFilePath, content);
 		}
@@ -81,8 +81,8 @@ namespace Sellezo.Updater
 			string content = File.ReadAllText(filePath);
 			// Macros are not applied again here, because the paths were already expanded when
 			// Backup wrote the file.
-			var deserializeJSON = JsonSerializer.Deserialize<List<CustomConfigValue>>(content);
-			foreach (var keySetting in deserializeJSON) {
+			var targets = JsonSerializer.Deserialize<List<CustomConfigValue>>(content);
+			foreach (var keySetting in targets) {
 				keySetting.Write();
 			}
 		}

@@ -90,7 +90,7 @@ public static class NetStatInfo
 	{
 		var fileName = "netstat";
 		var arguments = GetArguments();
-		var pro = new ProcessStartInfo {
+		var processInfo = new ProcessStartInfo {
 			Arguments = arguments,
 			FileName = fileName,
 			UseShellExecute = false,
@@ -99,7 +99,7 @@ public static class NetStatInfo
 			RedirectStandardOutput = true,
 			RedirectStandardError = true,
 		};
-		var processResult = ProcessUtility.StartProcess(pro);
+		var processResult = ProcessUtility.StartProcess(processInfo);
 
 		CheckExitCode(processResult.ExitCode);
 		var content = GetContent(processResult);

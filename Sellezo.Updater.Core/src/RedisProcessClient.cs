@@ -117,8 +117,8 @@ public class RedisProcessClient : IRedisClient
 
 	public string Info()
 	{
-		string pingArgs = GetConnectionArguments() + " info";
-		return ExecuteCommand(ClientCommand, pingArgs, ProcessUtility, _siteInfo.RedisConnection.Password)?.StandardOutput;
+		string infoArgs = GetConnectionArguments() + " info";
+		return ExecuteCommand(ClientCommand, infoArgs, ProcessUtility, _siteInfo.RedisConnection.Password)?.StandardOutput;
 	}
 
 	private string GetConnectionArguments()
@@ -128,9 +128,7 @@ public class RedisProcessClient : IRedisClient
 		//https://unix.stackexchange.com/a/595265
 		// The password goes to ExecuteCommand, which hands it on through the environment.
 		RedisConnectionSettings redis = _siteInfo.RedisConnection;
-		string connectionArguments = $"-h {QuoteArgument(redis.Host)} -p {QuoteArgument(redis.Port)} -n {QuoteArgument(redis.Database)}";
-
-		return connectionArguments;
+		return $"-h {QuoteArgument(redis.Host)} -p {QuoteArgument(redis.Port)} -n {QuoteArgument(redis.Database)}";
 	}
 
 	/// <summary>

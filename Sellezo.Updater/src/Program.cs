@@ -91,7 +91,7 @@ public static class Program
     /// </summary>
     private static void ExecuteCommand(Parser parser, string[] commandArgs)
     {
-        var result = parser.ParseArguments(commandArgs, CommandExecutor.CommandOption);
+        var result = parser.ParseArguments(commandArgs, CommandExecutor.CommandOptionTypes);
 
         switch (result)
         {

@@ -1,6 +1,6 @@
 /*
  * Sends a parsed verb-options object to the command that handles it, creating a new command with
- * the core each time. CommandOption lists the same five option types that ExecuteCommandWithOption
+ * the core each time. CommandOptionTypes lists the same five option types that ExecuteCommandWithOption
  * checks, and the runtime type of the parsed object picks the command.
  */
 namespace Sellezo.Updater.Command;
@@ -9,7 +9,7 @@ public class CommandExecutor
 {
     private readonly IUpdaterCore _core;
 
-    public Type[] CommandOption { get; } =
+    public Type[] CommandOptionTypes { get; } =
     [
         typeof(RunUpdateCommandOptions),
         typeof(RunDownloaderCommandOptions),

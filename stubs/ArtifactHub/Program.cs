@@ -17,7 +17,7 @@ builder.Logging.SetMinimumLevel(LogLevel.Warning);
 string root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(cfg["root"] ?? throw new ArgumentException("--root DIR is required")));
 string certPath = cfg["cert"] ?? Path.Combine(Path.GetTempPath(), "artifacthub.pem");
 string[] authPrefixes = (cfg["auth"] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-string expected = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes($"{cfg["user"]}:{cfg["password"]}"));
+string expectedAuthorization = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes($"{cfg["user"]}:{cfg["password"]}"));
 
 if (!File.Exists(certPath))
 {
@@ -28,8 +28,8 @@ if (!File.Exists(certPath))
 	san.AddDnsName("localhost");
 	request.CertificateExtensions.Add(san.Build());
 	request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
-	using X509Certificate2 made = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
-	File.WriteAllText(certPath, made.ExportCertificatePem());
+	using X509Certificate2 selfSigned = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+	File.WriteAllText(certPath, selfSigned.ExportCertificatePem());
 	File.WriteAllText(certPath + ".key", key.ExportPkcs8PrivateKeyPem());
 }
 X509Certificate2 cert = certPath.EndsWith(".pfx", StringComparison.OrdinalIgnoreCase)
@@ -44,7 +44,7 @@ app.MapMethods("/{**path}", ["GET", "HEAD"], (HttpContext context, string? path)
 {
 	string requestPath = context.Request.Path.Value ?? "/";
 	if (authPrefixes.Any(p => requestPath.StartsWith(p, StringComparison.OrdinalIgnoreCase))
-		&& context.Request.Headers.Authorization != expected)
+		&& context.Request.Headers.Authorization != expectedAuthorization)
 	{
 		context.Response.Headers.WWWAuthenticate = "Basic realm=\"hub\"";
 		return Results.StatusCode(401);

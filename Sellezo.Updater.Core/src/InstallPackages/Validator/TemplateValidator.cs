@@ -52,7 +52,7 @@ public class TemplateValidator : IInstallPackageValidator
         return nTel.Value;
     }
 
-    private static void SetСurrentSchemaName(string filePath, string value)
+    private static void SetCurrentSchemaName(string filePath, string value)
     {
         string xpath = "/configuration/norlelia/db/general/@currentSchemaName";
 
@@ -120,8 +120,8 @@ public class TemplateValidator : IInstallPackageValidator
 
         (string currentSchemaName, string connectionString, string redisConnectionString) = GetValues(siteInfo);
 
-        SetСurrentSchemaName(webConfigFilePath, currentSchemaName);
-        SetСurrentSchemaName(wcConfigFilePath, currentSchemaName);
+        SetCurrentSchemaName(webConfigFilePath, currentSchemaName);
+        SetCurrentSchemaName(wcConfigFilePath, currentSchemaName);
 
         // The console config uses its own entry name, read from its own file, which may differ
         // from the web app's.

@@ -48,8 +48,8 @@ public class TemplateValidator : IInstallPackageValidator
         xDoc.Load(filePath);
         // A missing attribute makes SelectSingleNode return null and the next line throw, which
         // Execute reports as a failed templating.
-        var nTel = xDoc.SelectSingleNode(xpath);
-        return nTel.Value;
+        var node = xDoc.SelectSingleNode(xpath);
+        return node.Value;
     }
 
     private static void SetCurrentSchemaName(string filePath, string value)
@@ -58,8 +58,8 @@ public class TemplateValidator : IInstallPackageValidator
 
         var xDoc = new XmlDocument();
         xDoc.Load(filePath);
-        var nTel = xDoc.SelectSingleNode(xpath);
-        nTel.Value = value;
+        var node = xDoc.SelectSingleNode(xpath);
+        node.Value = value;
         xDoc.Save(filePath);
     }
 
@@ -71,8 +71,8 @@ public class TemplateValidator : IInstallPackageValidator
 
         var xDoc = new XmlDocument();
         xDoc.Load(filePath);
-        var nTel = xDoc.SelectSingleNode(xpath);
-        nTel.Value = value;
+        var node = xDoc.SelectSingleNode(xpath);
+        node.Value = value;
         xDoc.Save(filePath);
     }
 

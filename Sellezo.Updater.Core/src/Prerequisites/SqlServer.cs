@@ -32,12 +32,12 @@ namespace Sellezo.Updater.Prerequisites
             // Splitting on whitespace turns "2019 SP2" into "2019" and "SP2". A null expected
             // value gives a single null entry, so the year lookup finds nothing and the expected
             // release stays 0.
-            string[] versionips = expectedVersion?.Split() ?? new string[1];
-            var year = versionips[0];
+            string[] versionParts = expectedVersion?.Split() ?? new string[1];
+            var year = versionParts[0];
             ExpectedRelease = GetReleaseFromYear(year);
-            if (versionips.Length > 1)
+            if (versionParts.Length > 1)
             {
-                ExpectedProductLevel = GetProductLevelInt(versionips[1]);
+                ExpectedProductLevel = GetProductLevelInt(versionParts[1]);
             }
         }
 

@@ -46,13 +46,13 @@ public class IisVersion : IComparable
 
     public int CompareTo(object obj)
     {
-        if (obj is not IisVersion api)
+        if (obj is not IisVersion other)
         {
             // Anything that is not an IisVersion, including null, ranks below this one.
             return 1;
         }
 
-        return version.CompareTo(api.version);
+        return version.CompareTo(other.version);
     }
 
     public static IisVersion GetActualVersion()

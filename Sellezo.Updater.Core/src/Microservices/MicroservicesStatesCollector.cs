@@ -125,9 +125,9 @@ namespace Sellezo.Updater.Microservices
 			File.WriteAllText(ServiceStatusFilePath, json);
 		}
 
-		private IEnumerable<MicroserviceInfo> UpdateServicesInfo(IEnumerable<MicroserviceInfo> servicesServices)
+		private IEnumerable<MicroserviceInfo> UpdateServicesInfo(IEnumerable<MicroserviceInfo> microserviceInfos)
 		{
-			foreach (var microserviceInfo in servicesServices)
+			foreach (var microserviceInfo in microserviceInfos)
 			{
 				Logger.WriteLineDebug("	GetServiceUrl for " + microserviceInfo.SysSettingUrlCode);
 				var serviceUrl = GetServiceUrl(microserviceInfo.SysSettingUrlCode);

@@ -166,14 +166,14 @@ namespace Sellezo.Updater.Microservices
 			var microservicesConfig = GetServicesSettings();
 			Logger.WriteLineDebug($"Collecting microservices states: Starting to check {microservicesConfig.Count} services");
 
-			var servicesInfoNonMatched = UpdateServicesInfo(microservicesConfig).ToList();
+			var connectedServices = UpdateServicesInfo(microservicesConfig).ToList();
 
-			SaveResults(servicesInfoNonMatched);
+			SaveResults(connectedServices);
 
-			if (servicesInfoNonMatched.Count != 0)
+			if (connectedServices.Count != 0)
 			{
 				Logger.WriteLineInfo("Connected microservices:");
-				foreach (var conMicroservice in servicesInfoNonMatched)
+				foreach (var conMicroservice in connectedServices)
 				{
 					Logger.WriteLineInfo("	" + conMicroservice.Alias + ":" + "	" + conMicroservice.Version);
 				}

@@ -504,18 +504,18 @@ namespace Sellezo.Updater.SiteEnvironment
             var read = ConnectionStringsReader.Read(
                 System.IO.Path.Combine(state.SiteRoot, SiteLayout.ConnectionStringsFileName),
                 state.WebConfig.ConnectionStringName.Value);
-            var checkedVersion = CheckConnectionStringSyntax(read, "the site's connection string");
+            var checkedConnectionString = CheckConnectionStringSyntax(read, "the site's connection string");
             // Without a known engine the string cannot be split, so a syntactically valid string
             // is returned without checking that it names one database.
-            if (!checkedVersion.IsFound || !state.DbEngine.HasValue)
+            if (!checkedConnectionString.IsFound || !state.DbEngine.HasValue)
             {
-                return (checkedVersion, FixSiteConnectionString);
+                return (checkedConnectionString, FixSiteConnectionString);
             }
 
-            var parts = DbConnectionParts.Parse(checkedVersion.Value, state.DbEngine.Value);
+            var parts = DbConnectionParts.Parse(checkedConnectionString.Value, state.DbEngine.Value);
             return parts.HasTarget
-                ? (checkedVersion, FixSiteConnectionString)
-                : (SourceValue.Missing(checkedVersion.Source,
+                ? (checkedConnectionString, FixSiteConnectionString)
+                : (SourceValue.Missing(checkedConnectionString.Source,
                     $"the site's connection string does not point at one database: {parts.Target}"),
                     FixSiteConnectionTarget);
         }

@@ -154,7 +154,7 @@ namespace Sellezo.Updater.SiteEnvironment
         private static EnvironmentValue CreateRow(string key, SourceValue value, ValueOrigin origin, EnvironmentUsage requiredFor,
             string remedy)
         {
-            var unavailable = value.IsFound ? null : value.IsDependent ? GetDependentRemedy(key) : remedy;
+            var rowRemedy = value.IsFound ? null : value.IsDependent ? GetDependentRemedy(key) : remedy;
             return new EnvironmentValue
             {
                 Key = key,
@@ -162,7 +162,7 @@ namespace Sellezo.Updater.SiteEnvironment
                 Origin = origin,
                 Source = value.Source,
                 Problem = value.Problem,
-                Remedy = unavailable,
+                Remedy = rowRemedy,
                 RequiredFor = requiredFor,
             };
         }

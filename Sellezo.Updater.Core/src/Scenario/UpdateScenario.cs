@@ -34,9 +34,9 @@ public class UpdateScenario
 
 	private void LoadScenario()
 	{
-		Logger.WriteLineProgressWithSpinner(_ =>
+		Logger.WriteLineProgressWithSpinner(ctx =>
 		{
-			_.Status("Scenario preparation...");
+			ctx.Status("Scenario preparation...");
 			Logger.WriteLineDebug("Preparing update scenario:");
 			_macros = GetMacros();
 			MacrosApplier.CommonMacros = _macros;

@@ -34,16 +34,16 @@ public class InstallPackageList : List<IInstallPackage>, Common.ILogCollector
 			throw new InstallPackagesPathException(installPackagesPath);
 		}
 
-		var versionDirectories = Directory.GetDirectories(installPackagesPath)
+		var installPackages = Directory.GetDirectories(installPackagesPath)
 			.Select(path => new InstallPackage(siteInfo, path))
 			.OrderBy(installPackage => installPackage.PkgInfo.Version);
 		
-		if (!versionDirectories.Any())
+		if (!installPackages.Any())
 		{
 			throw new InstallPackagesCountException(installPackagesPath);
 		}
 		
-		AddRange(versionDirectories);
+		AddRange(installPackages);
 	}
 
 	public bool Execute()

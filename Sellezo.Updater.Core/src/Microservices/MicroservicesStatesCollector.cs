@@ -125,9 +125,9 @@ namespace Sellezo.Updater.Microservices
 			File.WriteAllText(ServiceStatusFilePath, json);
 		}
 
-		private IEnumerable<MicroserviceInfo> UpdateServicesInfo(IEnumerable<MicroserviceInfo> servicesServices)
+		private IEnumerable<MicroserviceInfo> UpdateServicesInfo(IEnumerable<MicroserviceInfo> microserviceInfos)
 		{
-			foreach (var microserviceInfo in servicesServices)
+			foreach (var microserviceInfo in microserviceInfos)
 			{
 				Logger.WriteLineDebug("	GetServiceUrl for " + microserviceInfo.SysSettingUrlCode);
 				var serviceUrl = GetServiceUrl(microserviceInfo.SysSettingUrlCode);
@@ -166,14 +166,14 @@ namespace Sellezo.Updater.Microservices
 			var microservicesConfig = GetServicesSettings();
 			Logger.WriteLineDebug($"Collecting microservices states: Starting to check {microservicesConfig.Count} services");
 
-			var servicesInfoNonMatched = UpdateServicesInfo(microservicesConfig).ToList();
+			var connectedServices = UpdateServicesInfo(microservicesConfig).ToList();
 
-			SaveResults(servicesInfoNonMatched);
+			SaveResults(connectedServices);
 
-			if (servicesInfoNonMatched.Count != 0)
+			if (connectedServices.Count != 0)
 			{
 				Logger.WriteLineInfo("Connected microservices:");
-				foreach (var conMicroservice in servicesInfoNonMatched)
+				foreach (var conMicroservice in connectedServices)
 				{
 					Logger.WriteLineInfo("	" + conMicroservice.Alias + ":" + "	" + conMicroservice.Version);
 				}

@@ -48,18 +48,18 @@ public class TemplateValidator : IInstallPackageValidator
         xDoc.Load(filePath);
         // A missing attribute makes SelectSingleNode return null and the next line throw, which
         // Execute reports as a failed templating.
-        var nTel = xDoc.SelectSingleNode(xpath);
-        return nTel.Value;
+        var node = xDoc.SelectSingleNode(xpath);
+        return node.Value;
     }
 
-    private static void SetСurrentSchemaName(string filePath, string value)
+    private static void SetCurrentSchemaName(string filePath, string value)
     {
         string xpath = "/configuration/norlelia/db/general/@currentSchemaName";
 
         var xDoc = new XmlDocument();
         xDoc.Load(filePath);
-        var nTel = xDoc.SelectSingleNode(xpath);
-        nTel.Value = value;
+        var node = xDoc.SelectSingleNode(xpath);
+        node.Value = value;
         xDoc.Save(filePath);
     }
 
@@ -71,8 +71,8 @@ public class TemplateValidator : IInstallPackageValidator
 
         var xDoc = new XmlDocument();
         xDoc.Load(filePath);
-        var nTel = xDoc.SelectSingleNode(xpath);
-        nTel.Value = value;
+        var node = xDoc.SelectSingleNode(xpath);
+        node.Value = value;
         xDoc.Save(filePath);
     }
 
@@ -120,8 +120,8 @@ public class TemplateValidator : IInstallPackageValidator
 
         (string currentSchemaName, string connectionString, string redisConnectionString) = GetValues(siteInfo);
 
-        SetСurrentSchemaName(webConfigFilePath, currentSchemaName);
-        SetСurrentSchemaName(wcConfigFilePath, currentSchemaName);
+        SetCurrentSchemaName(webConfigFilePath, currentSchemaName);
+        SetCurrentSchemaName(wcConfigFilePath, currentSchemaName);
 
         // The console config uses its own entry name, read from its own file, which may differ
         // from the web app's.

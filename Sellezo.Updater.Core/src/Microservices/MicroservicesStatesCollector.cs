@@ -85,9 +85,7 @@ namespace Sellezo.Updater.Microservices
 				return null;
 			}
 			var responseContent = await response.Content.ReadAsStringAsync();
-			var sellezoServiceInfo = JsonSerializer.Deserialize<SellezoServiceInfo>(responseContent);
-
-			return sellezoServiceInfo;
+			return JsonSerializer.Deserialize<SellezoServiceInfo>(responseContent);
 		}
 
 		private string GetMlUrlFromMlProblemType(object mlProblemTypeTable)

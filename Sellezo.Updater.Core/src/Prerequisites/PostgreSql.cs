@@ -26,8 +26,7 @@ public class PostgreSql : Database
     {
         string fullVersionString = DbRepository.ExecuteScalarSql(sqlProductVersion).ToString();
         string[] fullVersionArray = (string.IsNullOrWhiteSpace(fullVersionString) ? notAvailableVersion : fullVersionString).Split('.');
-        string shortVersionString = string.Join('.', fullVersionArray.Take(4));
-        return shortVersionString;
+        return string.Join('.', fullVersionArray.Take(4));
     }
 
     public override bool Check()

@@ -56,8 +56,7 @@ namespace Sellezo.Updater.WorkspaceConsole
 			get
 			{
 				string dbConfigNodeSelector = "/configuration/norlelia/db/general[@connectionStringName]";
-				XmlNode dbConfigNode = Config.SelectSingleNode(dbConfigNodeSelector);
-				return dbConfigNode;
+				return Config.SelectSingleNode(dbConfigNodeSelector);
 			}
 		}
 
@@ -66,8 +65,7 @@ namespace Sellezo.Updater.WorkspaceConsole
 			get
 			{
 				string[] engineType = DbConfigNode.Attributes["engineType"].Value.Split();
-				string engineTypeValue = engineType[0]?.Split('.')[^2];
-				return engineTypeValue;
+				return engineType[0]?.Split('.')[^2];
 			}
 		}
 
@@ -79,8 +77,7 @@ namespace Sellezo.Updater.WorkspaceConsole
 			{
 				string connectionStringName = ConnectionStringName;
 				string connectionStringSelector = $"connectionStrings/add[@name=\"{connectionStringName}\"]";
-				XmlNode connectionStringNode = Config.SelectSingleNode(connectionStringSelector);
-				return connectionStringNode;
+				return Config.SelectSingleNode(connectionStringSelector);
 			}
 		}
 
